@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace BloodLauncher
+{
+    /// <summary>
+    /// First-class maintenance/diagnostics surface (v0.3).
+    /// </summary>
+    public sealed class MaintenanceForm : BloodDialog
+    {
+        readonly TextBox output;
+        readonly Label profileLabel;
+        readonly Action changed;
+        CancellationTokenSource busy;
+
+        void AddButton(string text, ref int y, Func<Task> action)
+        {
+            Button b = UiKit.Button(text, false, false);
+            b.AutoSize = false; b.Size = new Size(212, 38); b.Location = new Point(20, y);
+            b.Click += async delegate { await action(); };
+            Body.Controls.Add(b); y += 46;
+        }
+        CancellationToken Token() { return busy != null ? busy.Token : CancellationToken.None; }
+
+        async Task CheckLauncherUpdate()
+        {
+            string url = Disk.State.Settings.UpdateChannelUrl;
+            if (string.IsNullOrWhiteSpace(url)) { Print(UpdateService.ChannelStatus(url)); return; }
+            Print("Checking " + url + " …");
+            UpdateInfo info = await UpdateService.CheckAsync(url, Token());
+            if (!UpdateService.IsNewer("0.3.0-beta.3", info))
+            {
+                Print("Launcher is up to date (0.3.0-beta.3). Channel reports " + info.Version + ".");
+                return;
+            }
+            bool done = await OfferUpdateAsync(this, info, Print, Token());
+            if (!done) { Disk.State.Settings.DismissedUpdate = info.Version; Disk.Save(); }
+        }
+
+        internal static async Task<bool> OfferUpdateAsync(IWin32Window owner, UpdateInfo info, Action<string> print, CancellationToken ct)
+        {
+            string body = "Launcher " + info.Version + " is available (you have 0.3.0-beta.3)." +
+                          (info.Notes == string.Empty ? string.Empty : "\r\n\r\n" + info.Notes) +
+                          "\r\n\r\nDownload it now? The file is used only if its SHA-256 matches the channel.";
+            if (BloodMsg.Show(owner, body, "Launcher update", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) != DialogResult.Yes)
+            { print("Update available but not downloaded: " + info.Version); return false; }
+            string installer = await UpdateService.DownloadVerifiedAsync(info, ct);
+            print("Verified update downloaded: " + installer);
+            if (BloodMsg.Show(owner, "The verified installer is ready. Run it now? Close the launcher first if the installer asks.", "Run installer", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true });
+            else
+                try { UiKit.OpenFolder(Path.GetDirectoryName(installer)); } catch { }
+            return true;
+        }
+
+        List<string> LauncherLogTail()
+        {
+            try { string log = Path.Combine(Disk.Root, "launcher.log"); if (File.Exists(log)) return File.ReadAllLines(log).Skip(Math.Max(0, File.ReadAllLines(log).Length - 200)).ToList(); }
+            catch { }
+            return new List<string>();
+        }
+
+        void RefreshProfileLabel()
+        {
+            Profile p = Disk.ActiveProfile;
+            profileLabel.Text = p == null ? "No active profile selected." : "Active profile: " + p.Name + " · Minecraft " + p.Game + " · " + p.Loader;
+        }
+
+        void Print(string text)
+        {
+            if (output == null) return;
+            output.Text = text ?? string.Empty; output.SelectionStart = 0; output.ScrollToCaret();
+            Log.Write("Maintenance: " + ((text ?? string.Empty).Split(new[] { Environment.NewLine }, StringSplitOptions.None).FirstOrDefault() ?? string.Empty));
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            if (busy != null) { try { busy.Cancel(); } catch { } busy.Dispose(); busy = null; }
+            base.OnFormClosed(e);
+        }
+    }
+}
