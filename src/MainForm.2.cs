@@ -9,7 +9,6 @@ namespace BloodLauncher
     {
         /* ---------------------------------- microsoft ---------------------------------- */
 
-        async void Microsoft() { if (string.IsNullOrWhiteSpace(Disk.State.Settings.MicrosoftClientId)) { BloodMsg.Show(this, "Microsoft sign-in is implemented but not publisher-configured yet. Add Blood's own approved public application (client) ID in Settings. No borrowed client ID is bundled.", "Microsoft sign-in", MessageBoxButtons.OK, MessageBoxIcon.Information); ShowPage("settings"); return; } await RunJob("Microsoft sign-in", ct => MicrosoftAuth.AddAccount(Progress, ct)); }
 
         /* ---------------------------------- launching ---------------------------------- */
 

@@ -92,7 +92,7 @@ namespace BloodLauncher
         { if (JsonOverride != null) return await JsonOverride(url, ct); using (var r = await Response(url, ct)) using (var s = await r.Content.ReadAsStreamAsync()) using (var m = new MemoryStream()) { byte[] b = new byte[81920]; int n; while ((n = await s.ReadAsync(b, 0, b.Length, ct)) > 0) m.Write(b, 0, n); return Encoding.UTF8.GetString(m.ToArray()); } }
         public static async Task<object> Json(string url, CancellationToken ct) => J.Parse(await Text(url, ct));
         public static async Task<object> PostJson(string url, object data, CancellationToken ct)
-        { using (var c = new StringContent(J.Serialize(data), Encoding.UTF8, "application/json")) { HttpResponseMessage r; try { r = await Client.PostAsync(url, c, ct); } catch (OperationCanceledException) { throw; } catch (Exception e) { throw TransportError(url, e); } if (!r.IsSuccessStatusCode) throw new IOException("Request returned HTTP " + (int)r.StatusCode); return J.Parse(await r.Content.ReadAsStringAsync()); } }
+        { using (var c = new StringContent(J.Stringify(data), Encoding.UTF8, "application/json")) { HttpResponseMessage r; try { r = await Client.PostAsync(url, c, ct); } catch (OperationCanceledException) { throw; } catch (Exception e) { throw TransportError(url, e); } if (!r.IsSuccessStatusCode) throw new IOException("Request returned HTTP " + (int)r.StatusCode); return J.Parse(await r.Content.ReadAsStringAsync()); } }
 
         static async Task<HttpResponseMessage> ResponseRange(string url, long from, CancellationToken ct)
         {
@@ -121,14 +121,15 @@ namespace BloodLauncher
         public static async Task Download(string url, string path, string hash, string algorithm, long expected, CancellationToken ct)
         {
             const int copyBuffer = 1024 * 1024; long had = 0; var part = path + ".part";
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             try { if (File.Exists(part)) had = new FileInfo(part).Length; } catch { had = 0; }
-            if (expected >= 0 && had > expected) { try { File.Delete(part); } catch { } had = 0; }
+            if (expected > 0 && had > expected) { try { File.Delete(part); } catch { } had = 0; }
             using (var r = await ResponseRange(url, had, ct))
             {
                 bool append = had > 0 && (int)r.StatusCode == 206; long total = append ? had + (r.Content.Headers.ContentLength ?? 0) : r.Content.Headers.ContentLength ?? 0;
                 if (append && r.Content.Headers.ContentRange != null && had > expected && (!r.Content.Headers.ContentRange.HasLength || r.Content.Headers.ContentRange.Length.GetValueOrDefault(long.MaxValue) <= expected)) { try { File.Delete(part); } catch { } throw new IOException("Incomplete download restarted; retry."); }
-                if (expected >= 0 && total != expected) { try { File.Delete(part); } catch { } throw new IOException("Downloaded size does not match server response."); }
-                if (expected >= 0 && Disk.Space(new DirectoryInfo(Directory.GetCurrentDirectory()).Root.FullName) < expected + 100L * 1024 * 1024) { try { File.Delete(part); } catch { } throw new IOException("Insufficient disk space for download plus safety reserve."); }
+                if (expected > 0 && total != expected) { try { File.Delete(part); } catch { } throw new IOException("Downloaded size does not match server response."); }
+                if (expected > 0 && Disk.Space(new DirectoryInfo(Directory.GetCurrentDirectory()).Root.FullName) < expected + 100L * 1024 * 1024) { try { File.Delete(part); } catch { } throw new IOException("Insufficient disk space for download plus safety reserve."); }
                 bool complete = false;
                 try
                 {
@@ -137,16 +138,16 @@ namespace BloodLauncher
                         byte[] b = new byte[copyBuffer]; long got = append ? had : 0; int n;
                         while ((n = await src.ReadAsync(b, 0, b.Length, ct)) > 0)
                         {
-                            if (expected >= 0 && got + n > expected) throw new IOException("Downloaded size exceeds server response.");
+                            if (expected > 0 && got + n > expected) throw new IOException("Downloaded size exceeds server response.");
                             await dst.WriteAsync(b, 0, n, ct); got += n;
                         }
-                        if (append && expected >= 0 && got < expected) throw new IOException("Incomplete resumed download exceeds server response.");
+                        if (append && expected > 0 && got < expected) throw new IOException("Incomplete resumed download exceeds server response.");
                     }
                     complete = true;
                 }
                 finally { if (!complete) { try { if (!append && File.Exists(part)) File.Delete(part); } catch { } } }
             }
-            if (hash != null && Hash.FileHex(part, algorithm) != hash.ToLowerInvariant()) { try { File.Delete(part); } catch { } throw new IOException("Download hash verification failed."); }
+            if (hash != null && Disk.Hash(part, algorithm) != hash.ToLowerInvariant()) { try { File.Delete(part); } catch { } throw new IOException("Download hash verification failed."); }
             if (File.Exists(path)) File.Delete(path);
             File.Move(part, path);
         }

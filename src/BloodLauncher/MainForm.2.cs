@@ -18,11 +18,11 @@ namespace BloodLauncher
     {
         async void ImportMany(string all)
         {
-            var folder = all == "mods" ? Paths.Mods : Paths.ResourcePacks;
-            var extension = all == "mods" ? ".mod" : ".zip";
+            var folder = CurrentFileFolder();
+            var extension = all == "mods" ? ".jar" : ".zip";
             var modsKind = all == "mods";
             var profile = modsKind ? FileProfile() : null;
-            using (var dialog = new OpenFileDialog{Filter="Blood mods or resource packs|*.zip",Multiselect=true})
+            using (var dialog = new OpenFileDialog{Filter="Blood mods or resource packs|*"+extension,Multiselect=true})
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 var files = dialog.FileNames;
@@ -130,12 +130,5 @@ namespace BloodLauncher
                 Log.Write("Automatic update check skipped: " + ex.Message);
             }
 }
-        async Task<Account> LoginAsync(CancellationToken ct)
-        {
-            try { var account=await Accounts.LoginSilentAsync(ct); Accounts.Save(account); return account; }
-            catch(Exception ex){ var match=Ms.ModernPattern.Match(ex.Message); if(!match.Success) throw;
-                string code=match.Groups[1].Value,uri=match.Groups[2].Value; Ui(()=>{ if(deviceDialog!=null)deviceDialog.Close(); deviceDialog=new DeviceCodeDialog(code,uri); deviceDialog.Show(this); });
-                Accounts.OpenCode(uri); var account=await Accounts.CompleteDeviceLoginAsync(code,ct); Ui(()=>{ if(deviceDialog!=null)deviceDialog.Close(); }); Accounts.Save(account); return account; }
-        }
     }
 }

@@ -20,6 +20,8 @@ namespace BloodLauncher
         readonly Action changed;
         CancellationTokenSource busy;
 
+        public MaintenanceForm(Action changed) : base("Maintenance & updates", new Size(760, 560)) { throw new NotImplementedException(); }
+
         void AddButton(string text, ref int y, Func<Task> action)
         {
             Button b = UiKit.Button(text, false, false);

@@ -455,5 +455,11 @@ namespace BloodLauncher
             if (project == null) { context.Report.Warnings.Add("No exact Modrinth project could be proven for Fabric mod ID '" + modId + "'; nothing was guessed or downloaded."); return false; }
             return await InstallProjectVersion(context, J.S(project, "id", string.Empty), string.Empty, modId, constraints, "required by " + requiredBy, 0, false).ConfigureAwait(false);
         }
+
+        public static Task<DependencyReport> FixAsync(Profile profile, Action<string> progress, CancellationToken ct) { throw new NotImplementedException(); }
+
+        private static Task<object> FindProject(Context context, string modId) { throw new NotImplementedException(); }
+
+        private static Task<bool> InstallProjectVersion(Context context, string projectId, string versionId, string modId, List<string[]> constraints, string reason, int depth, bool exact) { throw new NotImplementedException(); }
     }
 }

@@ -76,5 +76,9 @@ namespace BloodLauncher
             progress("Installed "+Path.GetFileName(path)+". Checking everything it needs…");
             return await DependencyResolver.FixAsync(profile,progress,ct);
         }
+
+        public static Task InstallVersion(object version, string title, bool optional, Action<string> progress, CancellationToken ct) { throw new NotImplementedException(); }
+
+        public static Task Import(string file, string title, bool optional, Action<string> progress, CancellationToken ct) { throw new NotImplementedException(); }
     }
 }

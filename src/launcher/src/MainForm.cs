@@ -38,7 +38,7 @@ namespace BloodLauncher
             markBitmap = Res.Bitmap("mark.png"); dropBitmap = Res.Bitmap("drop.png"); sceneBitmap = Res.Bitmap("scene.png");
             BuildShell(); BuildPages(); InitSettings(); Log.Line += OnLogLine;
             openingTimer = new Timer { Interval = 16 }; openingTimer.Tick += OpeningTick;
-            Shown += OnShown; Resize += (a, b) => { LayoutHero(); UpdateWindowRegion(); };
+            Resize += (a, b) => { LayoutHero(); UpdateWindowRegion(); };
             ShowPage(pages.ContainsKey(options.Page) ? options.Page : "play"); RefreshAll(); if (options.IsFixture) LoadFixturePacks();
         }
         void BuildShell()

@@ -611,36 +611,6 @@ namespace BloodLauncher
             if (profile == null) { ShowError(new IOException("Create or select a Minecraft profile first.")); return; }
             StartLaunch(profile);
         }
-        async void StartLaunch(Profile profile)
-        {
-            jobCts = new CancellationTokenSource();
-            TaskbarProgress.Normal(Handle);
-            SetBusy(true, "Preparing");
-            try
-            {
-                var result = await Game.PrepareAsync(profile, Disk.StashedAccount(), Progress, jobCts.Token);
-                SetStatus("Opening Minecraft");
-                Progress("Opening Minecraft");
-                Process proc = Game.Start(result);
-                AttachProcess(proc, profile);
-            }
-            catch (OperationCanceledException)
-            {
-                SetStatus("Launch canceled");
-                TaskbarProgress.Clear();
-                BloodToast.Show(this, "Launch canceled before Minecraft started.", "No game started", B.GoldDeep);
-            }
-            catch (Exception ex)
-            {
-                TaskbarProgress.Error(Handle);
-                ShowError(ex);
-            }
-            finally
-            {
-                if (jobCts != null) { jobCts.Dispose(); jobCts = null; }
-                SetBusy(false, null); RefreshAll(); TaskbarProgress.Clear();
-            }
-        }
         void AttachProcess(Process proc, Profile profile)
         {
             gameProcess = proc;
