@@ -5,7 +5,7 @@ cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 dotnet build tests/BloodClientLauncher.Tests -v q -nologo || exit 1
 line=$(bash stubs/start.sh) || exit 1
-export "${line#export }"
+export $line
 trap 'bash stubs/stop.sh >/dev/null 2>&1' EXIT
 xvfb-run -a dotnet test tests/BloodClientLauncher.Tests --no-build 2>&1 | tee /tmp/blood-test.log
 rc=${PIPESTATUS[0]}
