@@ -75,7 +75,7 @@ namespace BloodLauncher
                     Directory.CreateDirectory(Path.GetDirectoryName(options.Screenshot));
                     using (var bmp=new Bitmap(Math.Max(1,Width),Math.Max(1,Height)))
                     {
-                        try{DrawToBitmap(bmp,new Rectangle(0,0,bmp.Width,bmp.Height));}
+                        try{if(Type.GetType("Mono.Runtime")!=null)throw new NotSupportedException("Mono draws no child controls into DrawToBitmap.");DrawToBitmap(bmp,new Rectangle(0,0,bmp.Width,bmp.Height));}
                         catch{using (var g=Graphics.FromImage(bmp)){g.CopyFromScreen(Location,Point.Empty,Size);}}
                         bmp.Save(options.Screenshot,ImageFormat.Png);
                     }
