@@ -82,11 +82,18 @@ namespace BloodLauncher.Tests
         }
 
         [Fact]
-        public async Task TestJavaRefusesARuntimeBelowTheRequiredMajor()
+        public async Task TestJavaRefusesARuntimeBelowTheRequiredMajorOrOneThatCannotRun()
         {
             string java = StandInJava();
             await GameInstall.TestJava(java, 25, CancellationToken.None);
-            Assert.Contains("Java 25", (await Assert.ThrowsAsync<IOException>(() => GameInstall.TestJava(java, 26, CancellationToken.None))).Message);
+            Environment.SetEnvironmentVariable("JAVA_STUB_VERSION", "8");
+            try
+            {
+                await GameInstall.TestJava(java, 8, CancellationToken.None);
+                Assert.Contains("Found Java 8 (version \"1.8.0_471\")", (await Assert.ThrowsAsync<IOException>(() => GameInstall.TestJava(java, 21, CancellationToken.None))).Message);
+            }
+            finally { Environment.SetEnvironmentVariable("JAVA_STUB_VERSION", null); }
+            await Assert.ThrowsAsync<IOException>(() => GameInstall.TestJava(java + "-missing", 21, CancellationToken.None));
         }
     }
 }
