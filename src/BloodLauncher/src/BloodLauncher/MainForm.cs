@@ -518,7 +518,7 @@ namespace BloodLauncher
             jobCts = new CancellationTokenSource();
             try
             {
-                progressBar.Visible = true; cancelButton.Visible = true; progressBar.Style = ProgressBarStyle.Marquee;
+                progressBar.Visible = true; cancelButton.Visible = true; progressBar.Style = ProgressBarStyle.Marquee; if (layoutStatus != null) layoutStatus();
                 statusLabel.Text = "Open the pace code, paste it into Microsoft's real sign-in page, then approve access.";
                 AuthResult result = await Auth.SignInAsync(Disk.State.Accounts, Progress, jobCts.Token);
                 using (var sync = SyncPrompt.Show(this))
@@ -526,7 +526,7 @@ namespace BloodLauncher
                     if (sync.Choice != SyncPrompt.Sync.Cancel)
                         await Auth.SyncProfileAsync(result.Account, sync.Choice == SyncPrompt.Sync.Apply, Log.Write);
                 }
-                Disk.State.Accounts.Add(result.Account);
+                if (!Disk.State.Accounts.Contains(result.Account)) Disk.State.Accounts.Add(result.Account);
                 Disk.State.AccountId = result.Account.Id;
                 Disk.Save();
                 RefreshAll();
@@ -539,7 +539,7 @@ namespace BloodLauncher
                 SetStatus("Canceled");
                 BloodToast.Show(this, "Sign-in canceled — no account was saved.", "Blood account", B.GoldDeep);
             }
-            catch (Exception ex) { ShowError(ex); }
+            catch (Exception ex) { ShowError(ex); if (string.IsNullOrWhiteSpace(Disk.State.Settings.MicrosoftClientId)) ShowPage("settings"); }
             finally { progressBar.Visible = false; cancelButton.Visible = false; jobCts.Dispose(); jobCts = null; }
         }
         void DeleteAccount(object s, EventArgs e)
