@@ -11,7 +11,7 @@ set -euo pipefail
 D="$(cd "$(dirname "$0")" && pwd)"; S="$D/.state"; mkdir -p "$S"
 [ "${1:-}" = stop ] && exec bash "$D/stop.sh"
 if [ ! -s "$S/ca.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -subj "/CN=Blood Client Stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -subj "/CN=Blood Client Stand-in CA $(date +%s%N)" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
     -keyout "$S/ca.key" -out "$S/ca.pem" 2>/dev/null
   rm -f "$S/server.pem"
