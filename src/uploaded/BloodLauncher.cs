@@ -456,10 +456,73 @@ namespace BloodLauncher
             return await InstallProjectVersion(context, J.S(project, "id", string.Empty), string.Empty, modId, constraints, "required by " + requiredBy, 0, false).ConfigureAwait(false);
         }
 
-        public static Task<DependencyReport> FixAsync(Profile profile, Action<string> progress, CancellationToken ct) { throw new NotImplementedException(); }
+        public static async Task<DependencyReport> FixAsync(Profile profile, Action<string> progress, CancellationToken ct)
+        {
+            if (profile == null) throw new IOException("Select a profile first.");
+            var context = new Context { Profile = profile, Progress = progress, Cancellation = ct };
+            RefreshScan(context);
+            FixDuplicates(context);
+            await EnsureLoader(context).ConfigureAwait(false);
+            await IdentifyLocalMods(context).ConfigureAwait(false);
+            try
+            {
+                foreach (object version in context.VersionsByHash.Values.ToList()) await EnsureModrinthDependencies(context, version, 0).ConfigureAwait(false);
+                for (bool again = true; again;)
+                {
+                    again = false;
+                    foreach (var group in Analyze(profile, context.Mods).Missing.GroupBy(x => x.ModId, StringComparer.OrdinalIgnoreCase).ToList())
+                    {
+                        var constraints = group.Select(x => x.Ranges).ToList();
+                        if (!ProviderSatisfies(context, group.Key, constraints) && await InstallMissing(context, group.Key, constraints, string.Join(", ", group.Select(x => x.RequiredBy).Distinct())).ConfigureAwait(false)) again = true;
+                    }
+                }
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception error) { context.OnlineFailed = true; context.Report.Warnings.Add("Modrinth look-ups stopped, so nothing more was downloaded: " + error.Message); }
+            FixDuplicates(context);
+            var report = Analyze(profile, context.Mods);
+            report.LoaderChanged = context.Report.LoaderChanged;
+            report.Fixed.AddRange(context.Report.Fixed);
+            report.Warnings = context.Report.Warnings.Concat(report.Warnings).Distinct().ToList();
+            report.Problems = context.Report.Problems.Concat(report.Problems).Distinct().ToList();
+            context.Say("Dependency check finished: " + report.Fixed.Count + " fix(es), " + report.Problems.Count + " problem(s).");
+            return report;
+        }
 
-        private static Task<object> FindProject(Context context, string modId) { throw new NotImplementedException(); }
+        private static async Task<object> FindProject(Context context, string modId)
+        {
+            object project = await Project(context, KnownSlug(modId)).ConfigureAwait(false) ?? await Project(context, modId).ConfigureAwait(false);
+            if (project != null) return project;
+            object found = await Packs.SearchProjects(modId, 0, context.Profile.Game, "relevance", "mod", context.Profile.Loader, context.Cancellation).ConfigureAwait(false);
+            var hits = J.Arr(J.Get(found, "hits")).Where(hit => NormalizeName(J.S(hit, "slug", string.Empty)) == NormalizeName(modId) || NormalizeName(J.S(hit, "title", string.Empty)) == NormalizeName(modId)).ToList();
+            return hits.Count == 1 ? await Project(context, J.S(hits[0], "project_id", string.Empty)).ConfigureAwait(false) : null;
+        }
 
-        private static Task<bool> InstallProjectVersion(Context context, string projectId, string versionId, string modId, List<string[]> constraints, string reason, int depth, bool exact) { throw new NotImplementedException(); }
+        private static async Task<bool> InstallProjectVersion(Context context, string projectId, string versionId, string modId, List<string[]> constraints, string reason, int depth, bool exact)
+        {
+            if (projectId.Length == 0 || !context.Attempted.Add(projectId)) return false;
+            List<object> versions = await CompatibleVersions(context, projectId, constraints).ConfigureAwait(false);
+            object version = versions.FirstOrDefault(item => versionId.Length > 0 && J.S(item, "id", string.Empty) == versionId);
+            if (version == null && !exact) version = versions.FirstOrDefault(item => constraints == null || ModVersioning.SatisfiesAll(J.S(item, "version_number", string.Empty), constraints));
+            object[] files = J.Arr(J.Get(version, "files")).Where(x => J.S(x, "filename", string.Empty).EndsWith(".jar", StringComparison.OrdinalIgnoreCase)).ToArray();
+            object file = files.FirstOrDefault(x => J.B(x, "primary")) ?? files.FirstOrDefault();
+            string name = modId.Length > 0 ? "'" + modId + "'" : "Modrinth project " + projectId;
+            if (file == null) { context.Report.Warnings.Add("No Modrinth version of " + name + " (" + reason + ") fits Minecraft " + context.Profile.Game + " / " + context.Profile.Loader + " and the required range; nothing was downloaded."); return false; }
+            string path = Disk.Safe(Path.Combine(Disk.Instance(context.Profile), "mods"), Path.GetFileName(J.S(file, "filename", string.Empty)));
+            object hashes = J.Get(file, "hashes"); string sha512 = J.S(hashes, "sha512", string.Empty);
+            context.Say("Downloading " + Path.GetFileName(path) + " (" + reason + ")…");
+            await Net.Download(J.S(file, "url", string.Empty), path, sha512.Length > 0 ? sha512 : J.S(hashes, "sha1", string.Empty), sha512.Length > 0 ? "SHA512" : "SHA1", J.N(file, "size", 0), context.Cancellation).ConfigureAwait(false);
+            RefreshScan(context);
+            if (!exact && modId.Length > 0 && !ProviderSatisfies(context, modId, constraints))
+            {
+                File.Delete(path); RefreshScan(context);
+                context.Report.Warnings.Add(Path.GetFileName(path) + " does not declare " + name + " in the required range, so it was removed again.");
+                return false;
+            }
+            context.InstalledProjects.Add(projectId);
+            context.Report.Fixed.Add("Installed " + Path.GetFileName(path) + " (" + reason + ").");
+            await EnsureModrinthDependencies(context, version, depth + 1).ConfigureAwait(false);
+            return true;
+        }
     }
 }

@@ -77,8 +77,53 @@ namespace BloodLauncher
             return await DependencyResolver.FixAsync(profile,progress,ct);
         }
 
-        public static Task InstallVersion(object version, string title, bool optional, Action<string> progress, CancellationToken ct) { throw new NotImplementedException(); }
+        public static async Task InstallVersion(object version, string title, bool optional, Action<string> progress, CancellationToken ct)
+        {
+            var files=J.Arr(J.Get(version,"files")).Where(x=>J.S(x,"filename",string.Empty).EndsWith(".mrpack",StringComparison.OrdinalIgnoreCase)).ToArray();
+            var file=files.FirstOrDefault(x=>J.B(x,"primary"))??files.FirstOrDefault();
+            if(file==null) throw new IOException("This version has no .mrpack file.");
+            var pack=Disk.Safe(Disk.Data("cache","modpacks"),Path.GetFileName(J.S(file,"filename",string.Empty)));
+            progress("Downloading "+title+" "+J.S(version,"version_number",string.Empty)+"…");
+            await Net.Download(J.S(file,"url",string.Empty),pack,J.S(J.Get(file,"hashes"),"sha512",string.Empty),"SHA512",J.N(file,"size",0),ct);
+            await Install(pack,title,optional,progress,ct,J.S(version,"project_id",string.Empty),J.S(version,"id",string.Empty));
+        }
 
-        public static Task Import(string file, string title, bool optional, Action<string> progress, CancellationToken ct) { throw new NotImplementedException(); }
+        public static Task Import(string file, string title, bool optional, Action<string> progress, CancellationToken ct) { return Install(file,title,optional,progress,ct,string.Empty,string.Empty); }
+
+        // A Modrinth .mrpack (modrinth.index.json + overrides/ + client-overrides/) becomes a new profile once every file is in place.
+        static async Task Install(string file, string title, bool optional, Action<string> progress, CancellationToken ct, string projectId, string versionId)
+        {
+            using(var zip=ZipFile.OpenRead(file))
+            {
+                var entry=zip.GetEntry("modrinth.index.json");
+                if(entry==null) throw new IOException("This is not a Modrinth .mrpack: modrinth.index.json is missing.");
+                object index; using(var reader=new StreamReader(entry.Open())) index=J.Parse(reader.ReadToEnd());
+                var deps=J.Get(index,"dependencies"); var game=J.S(deps,"minecraft",string.Empty);
+                if(J.S(index,"game",string.Empty)!="minecraft"||!GameInstall.Releases.Contains(game)) throw new IOException("This pack is for Minecraft "+(game.Length==0?"(unknown)":game)+"; supported releases are "+string.Join(", ",GameInstall.Releases)+".");
+                var loader=new[]{"fabric-loader","quilt-loader","forge","neoforge"}.FirstOrDefault(x=>J.S(deps,x,string.Empty).Length>0);
+                var profile=new Profile{Id=Guid.NewGuid().ToString("N"),Name=Disk.CleanName(title),Game=game,Loader=loader==null?"vanilla":loader.Replace("-loader",string.Empty),LoaderVersion=loader==null?string.Empty:J.S(deps,loader,string.Empty),Pack=title,Blood=false,PackProjectId=projectId,PackVersionId=versionId};
+                var root=Disk.Instance(profile);
+                try
+                {
+                    Directory.CreateDirectory(root);
+                    var wanted=J.Arr(J.Get(index,"files")).Where(x=>{var env=J.S(J.Get(x,"env"),"client","required");return env!="unsupported"&&(env!="optional"||optional);}).Select(x=>new{Path=Disk.Safe(root,J.S(x,"path",string.Empty)),Info=x}).ToList();
+                    int done=0;
+                    await Net.Batch(wanted.Select(x=>(Func<Task>)(async()=>
+                    {
+                        var hashes=J.Get(x.Info,"hashes"); var sha512=J.S(hashes,"sha512",string.Empty);
+                        await Net.Download(J.Arr(J.Get(x.Info,"downloads")).Select(Convert.ToString).FirstOrDefault()??string.Empty,x.Path,sha512.Length>0?sha512:J.S(hashes,"sha1",string.Empty),sha512.Length>0?"SHA512":"SHA1",J.N(x.Info,"fileSize",0),ct);
+                        progress("Pack files "+Interlocked.Increment(ref done)+" / "+wanted.Count);
+                    })),Disk.State.Settings.Downloads,ct);
+                    foreach(var prefix in new[]{"overrides/","client-overrides/"})
+                        foreach(var item in zip.Entries.Where(x=>x.FullName.StartsWith(prefix,StringComparison.Ordinal)&&!x.FullName.EndsWith("/")))
+                        {
+                            var target=Disk.Safe(root,item.FullName.Substring(prefix.Length)); Directory.CreateDirectory(Path.GetDirectoryName(target)); item.ExtractToFile(target,true);
+                        }
+                }
+                catch { try{Directory.Delete(root,true);}catch{} throw; }
+                Disk.State.Profiles.Add(profile); Disk.State.ProfileId=profile.Id; Disk.Save();
+                progress("Installed "+profile.Name+" · Minecraft "+game+" · "+profile.Loader+" "+profile.LoaderVersion);
+            }
+        }
     }
 }
