@@ -21,7 +21,7 @@ namespace BloodLauncher.Tests
         public async Task LaunchOfABloodFabricProfileStartsTheGameWithPlayerClasspathAndGameDirectory()
         {
             Home.Fresh();
-            Disk.State.Settings.JavaPath = StandInJava(); Disk.State.Settings.AutoDependencies = false;
+            Disk.State.Settings.JavaPath = StandInJava();
             Disk.AddLocal("Tester");
             Profile p = Disk.NewProfile("Blood 26.2", "26.2", "fabric");
             var lines = new List<string>(); Action<string> seen = l => { lock (lines) lines.Add(l); }; Log.Line += seen;
