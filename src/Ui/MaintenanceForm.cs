@@ -20,7 +20,56 @@ namespace BloodLauncher
         readonly Action changed;
         CancellationTokenSource busy;
 
-        public MaintenanceForm(Action changed) : base("Maintenance & updates", new Size(760, 560)) { throw new NotImplementedException(); }
+        public MaintenanceForm(Action changed) : base("Maintenance & updates", new Size(760, 560))
+        {
+            this.changed = changed;
+            profileLabel = UiKit.Label(string.Empty, 9.5f, true, false); profileLabel.AutoSize = false; profileLabel.Location = new Point(20, 18); profileLabel.Size = new Size(720, 24); Body.Controls.Add(profileLabel);
+            output = new TextBox { Multiline = true, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.Vertical, Location = new Point(248, 56), Size = new Size(492, 484), Font = new Font(FontFamily.GenericMonospace, 8.5f), BackColor = Palette.Input, ForeColor = Palette.Text, BorderStyle = BorderStyle.None, Tag = "input", AccessibleName = "Maintenance output" };
+            Body.Controls.Add(output);
+            int y = 56;
+            void Add(string text, Func<Task<string>> work)
+            {
+                AddButton(text, ref y, async delegate
+                {
+                    if (busy != null) return;
+                    CancellationTokenSource mine = busy = new CancellationTokenSource();
+                    Print(text + " …");
+                    string result;
+                    try { result = await work(); }
+                    catch (OperationCanceledException) { result = text + " canceled."; }
+                    catch (Exception ex) { result = ex.Message; }
+                    finally { if (busy == mine) busy = null; mine.Dispose(); }
+                    if (!IsDisposed && result != null) Print(result);
+                });
+            }
+            Add("Verify instance", () => Task.Run(() => string.Join(Environment.NewLine, Maintenance.VerifyInstance(Disk.ActiveProfile))));
+            Add("Check modpack update", () => Maintenance.CheckPackUpdateAsync(Disk.ActiveProfile, Token()));
+            Add("Back up mods", () => Task.Run(() => "Mods backup created: " + Maintenance.SnapshotMods(Disk.ActiveProfile, "manual")));
+            Add("Export profile", async () =>
+            {
+                Profile p = Disk.ActiveProfile; if (p == null) return "Select a profile first.";
+                using (SaveFileDialog d = new SaveFileDialog { Title = "Export profile", Filter = "Profile export (*.zip)|*.zip", FileName = string.Concat(p.Name.Split(Path.GetInvalidFileNameChars())) + ".zip" })
+                {
+                    if (d.ShowDialog(this) != DialogResult.OK) return "Export canceled.";
+                    string file = d.FileName; await Task.Run(() => Maintenance.ExportProfile(p, file)); return "Profile exported: " + file;
+                }
+            });
+            Add("Import profile", async () =>
+            {
+                using (OpenFileDialog d = new OpenFileDialog { Title = "Import profile", Filter = "Profile export (*.zip)|*.zip" })
+                {
+                    if (d.ShowDialog(this) != DialogResult.OK) return "Import canceled.";
+                    string file = d.FileName; Profile p = await Task.Run(() => Maintenance.ImportProfile(file));
+                    changed?.Invoke(); RefreshProfileLabel(); return "Profile imported and selected: " + p.Name;
+                }
+            });
+            Add("Crash report", () => Task.Run(() => Maintenance.CrashReport(Disk.ActiveProfile, LauncherLogTail())));
+            Add("Presence status", () => Task.Run(() => Maintenance.PresenceStatus(Disk.ActiveProfile)));
+            Add("Exclusive packs", () => Task.Run(() => Maintenance.ExclusiveState(Disk.ActiveProfile)));
+            Add("Repair partial Java downloads", () => Task.Run(() => string.Join(Environment.NewLine, Maintenance.RepairJavaPartials())));
+            Add("Check launcher update", async () => { await CheckLauncherUpdate(); return null; });
+            RefreshProfileLabel();
+        }
 
         void AddButton(string text, ref int y, Func<Task> action)
         {
