@@ -2,6 +2,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -42,6 +44,20 @@ namespace BloodLauncher.Tests
             Assert.Empty(Disk.State.Profiles);
             Assert.Empty(Directory.GetDirectories(Disk.Data("instances")));
             Assert.False(File.Exists(Path.Combine(root, "escape.jar")));
+        }
+
+        [Fact]
+        public async Task UpdateChannelGivesAnInstallerThatIsKeptOnlyWhenItsHashMatches()
+        {
+            Home.Fresh(); const string channel = "https://raw.githubusercontent.com/blood-client/launcher/main/channel/";
+            UpdateInfo info = await UpdateService.CheckAsync(channel + "latest.json", CancellationToken.None);
+            Assert.True(UpdateService.IsNewer("0.3.0-beta.3", info));
+            string file = await UpdateService.DownloadVerifiedAsync(info, CancellationToken.None);
+            Assert.Equal(info.Sha256, Disk.Hash(file, "SHA256"));
+            File.Delete(file); info.Sha256 = new string('0', 64);
+            Assert.Contains("hash verification failed", (await Assert.ThrowsAsync<IOException>(() => UpdateService.DownloadVerifiedAsync(info, CancellationToken.None))).Message);
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(file)));
+            Assert.False(UpdateService.IsNewer("0.3.0-beta.3", await UpdateService.CheckAsync(channel + "beta.json", CancellationToken.None)));
         }
 
         [Fact]
