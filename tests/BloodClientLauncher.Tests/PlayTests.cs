@@ -38,6 +38,9 @@ namespace BloodLauncher.Tests
                 }
                 Assert.True(File.Exists(Path.Combine(Disk.Instance(p), "mods", "bloodclient-0.12.0-alpha.7+mc26.2.jar")));
                 lock (lines) Assert.Contains(lines, l => l.Contains("Tester"));
+                var said = new List<string>(); LaunchPlan cached = await GameInstall.Prepare(p, said.Add, CancellationToken.None);
+                Assert.Contains("Using verified installed files (offline-ready cache).", said);
+                Assert.Equal(GameInstall.Fingerprint(p), cached.Fingerprint); Assert.Contains(Disk.Data("engine", "versions", "26.2", "26.2.jar"), cached.Classpath);
             }
             finally { Log.Line -= seen; }
         }
