@@ -238,8 +238,8 @@ namespace BloodLauncher
             bool compatible = GameInstall.Pins.ContainsKey(selected);
             if (loader.SelectedIndex == 0 && !compatible)
             {
-                note.Text = "Blood jars are bundled for 1.21.11, 26.2 and 26.3. This release will be created as Vanilla.";
                 loader.SelectedIndex = 1;
+                note.Text = "Blood jars are bundled for 1.21.11, 26.2 and 26.3. This release will be created as Vanilla.";
                 return;
             }
             note.Text = loader.SelectedIndex == 0

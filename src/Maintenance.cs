@@ -271,7 +271,9 @@ namespace BloodLauncher
 
         public static string Tail(string path, int maxLines, int maxChars)
         {
-            string[] lines = File.ReadAllLines(path);
+            var read = new List<string>();
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))) for (string line; (line = reader.ReadLine()) != null;) read.Add(line);
+            string[] lines = read.ToArray();
             string joined = string.Join(Environment.NewLine, lines.Skip(Math.Max(0, lines.Length - maxLines)).ToArray());
             if (joined.Length > maxChars) joined = joined.Substring(joined.Length - maxChars);
             return joined;

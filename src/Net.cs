@@ -129,7 +129,7 @@ namespace BloodLauncher
                 bool append = had > 0 && (int)r.StatusCode == 206; long total = append ? had + (r.Content.Headers.ContentLength ?? 0) : r.Content.Headers.ContentLength ?? 0;
                 if (append && r.Content.Headers.ContentRange != null && had > expected && (!r.Content.Headers.ContentRange.HasLength || r.Content.Headers.ContentRange.Length.GetValueOrDefault(long.MaxValue) <= expected)) { try { File.Delete(part); } catch { } throw new IOException("Incomplete download restarted; retry."); }
                 if (expected > 0 && total != expected) { try { File.Delete(part); } catch { } throw new IOException("Downloaded size does not match server response."); }
-                if (expected > 0 && Disk.Space(new DirectoryInfo(Directory.GetCurrentDirectory()).Root.FullName) < expected + 100L * 1024 * 1024) { try { File.Delete(part); } catch { } throw new IOException("Insufficient disk space for download plus safety reserve."); }
+                if (expected > 0 && Disk.Space(Path.GetPathRoot(Path.GetFullPath(path))) < expected + 100L * 1024 * 1024) { try { File.Delete(part); } catch { } throw new IOException("Insufficient disk space for download plus safety reserve."); }
                 bool complete = false;
                 try
                 {
@@ -153,6 +153,6 @@ namespace BloodLauncher
         }
 
         public static async Task Batch(IEnumerable<Func<Task>> jobs, int parallel, CancellationToken ct)
-        { var tasks = new List<Task>(); using (var semaphore = new SemaphoreSlim(Math.Max(1, parallel))) { foreach (var j in jobs) { await semaphore.WaitAsync(ct); async Task work() { try { await j(); } finally { semaphore.Release(); } } tasks.Add(Task.Run(work)); } await Task.WhenAll(tasks); } }
+        { var tasks = new List<Task>(); using (var semaphore = new SemaphoreSlim(Math.Max(1, parallel))) { foreach (var j in jobs) { try { await semaphore.WaitAsync(ct); } catch (OperationCanceledException) { try { await Task.WhenAll(tasks); } catch { } throw; } async Task work() { try { await j(); } finally { semaphore.Release(); } } tasks.Add(Task.Run(work)); } await Task.WhenAll(tasks); } }
     }
 }

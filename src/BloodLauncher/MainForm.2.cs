@@ -28,16 +28,18 @@ namespace BloodLauncher
                 var files = dialog.FileNames;
                 await RunJob("Importing entire mods and asset packs", async ct =>
                 {
-                    await Task.Run(() => { var failures=new List<string>(); Directory.CreateDirectory(folder); foreach (var source in files)
+                    var failures=new List<string>();
+                    await Task.Run(() => { Directory.CreateDirectory(folder); foreach (var source in files)
                             { ct.ThrowIfCancellationRequested(); try { if(!source.EndsWith(extension,StringComparison.OrdinalIgnoreCase)) throw new IOException("Wrong file type"); if ((new FileInfo(source)).Length > 1024L*1024*1024) throw new IOException("Larger than 1 GiB");
                                         var name = Path.GetFileName(source); var destination = Disk.Safe(folder,name); int i=1; while(File.Exists(destination)) destination = Disk.Safe(folder, Path.GetFileNameWithoutExtension(name)+" ("+(++i)+")"+Path.GetExtension(name)); File.Copy(source,destination);}catch(Exception ex){failures.Add(Path.GetFileName(source)+": "+ex.Message);} }
-                        if(failures.Count>0) throw new IOException(string.Join(Environment.NewLine,failures)); Ui(RefreshFiles); }, ct);
+                        Ui(RefreshFiles); }, ct);
                     if (modsKind && profile != null && Disk.State.Settings.AutoDependencies)
                     {
                         var report = await DependencyResolver.FixAsync(profile, Progress, ct);
                         Ui(() => { if (dependencySummary != null) dependencySummary.Text = report.Summary(); RefreshFiles(); RefreshAll(); });
                         if (report.Problems.Count > 0) throw new IOException(report.Summary());
                     }
+                    if(failures.Count>0) throw new IOException(string.Join(Environment.NewLine,failures));
                 });
             }
 }

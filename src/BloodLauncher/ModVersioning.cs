@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace BloodLauncher
 {
@@ -155,7 +156,7 @@ namespace BloodLauncher
             if (values.Length == 0) return true;
             foreach (string range in values)
             {
-                string[] tokens = range.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = Regex.Replace(range, @"([<>=~^])\s+", "$1").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 if (tokens.Length > 0 && tokens.All(token => Token(actual, token))) return true;
             }
             return false;

@@ -54,7 +54,7 @@ namespace BloodLauncher
         private static string Pre(string v)
         {
             if (v == null) return string.Empty;
-            string s = v.Trim();
+            string s = v.Trim().Split('+')[0];
             int dash = s.IndexOf('-');
             if (dash < 0) return string.Empty;
             string pre = s.Substring(dash + 1);

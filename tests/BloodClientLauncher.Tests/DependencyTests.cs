@@ -70,7 +70,7 @@ namespace BloodLauncher.Tests
                 ("1.20.4", new[] { "1.20.x" }, true), ("1.21", new[] { "1.20.x" }, false), ("26.2", new[] { "*" }, true),
                 ("1.0.0-beta.2", new[] { ">=1.0.0-beta.1" }, true), ("1.0.0-rc.1", new[] { ">=1.0.0" }, false),
                 ("1.21.4", new[] { "1.20.x", "1.21.x" }, true), ("1.22", new[] { "1.20.x", "1.21.x" }, false),
-                ("1.5", new[] { ">=1.0 <2.0" }, true), ("2.0", new[] { ">=1.0 <2.0" }, false), ("0.19.3+mc26.2", new[] { ">=0.19.3" }, true),
+                ("1.5", new[] { ">=1.0 <2.0" }, true), ("2.0", new[] { ">=1.0 <2.0" }, false), ("0.19.3+mc26.2", new[] { ">=0.19.3" }, true), ("1.5", new[] { ">= 1.0 < 2.0" }, true),
             };
             foreach (var c in cases) Assert.True(ModVersioning.Satisfies(c.actual, c.ranges) == c.ok, c.actual + " vs " + string.Join(" | ", c.ranges));
             Assert.True(ModVersioning.Compare("1.10.0", "1.9.0") > 0 && ModVersioning.Compare("1.0.0-alpha", "1.0.0-beta") < 0);

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -38,6 +40,21 @@ namespace BloodLauncher.Tests
                 var message = new Message(); object[] args = { message, Keys.Control | Keys.D3 };
                 Assert.True((bool)typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args));
                 Assert.Equal("accounts", Field(form, "currentPage"));
+            }
+        }
+
+        [Fact]
+        public void DraggingTheHeaderTitleMovesTheWindowWithThePointer()
+        {
+            Home.Fresh();
+            using (var form = new MainForm(new ProgramOptions()))
+            {
+                form.Show(); Application.DoEvents();
+                Control header = ((Control)Field(form, "headerCapsule")).Parent, title = header.Controls.Cast<Control>().First(c => c.Text == "blood");
+                Point start = form.Location;
+                foreach (var step in new[] { "OnMouseDown:5:5", "OnMouseMove:45:25", "OnMouseUp:45:25" }.Select(s => s.Split(':')))
+                    typeof(Control).GetMethod(step[0], BindingFlags.NonPublic | BindingFlags.Instance).Invoke(title, new object[] { new MouseEventArgs(MouseButtons.Left, 1, int.Parse(step[1]), int.Parse(step[2]), 0) });
+                Assert.Equal(new Point(start.X + 40, start.Y + 20), form.Location);
             }
         }
 

@@ -93,8 +93,8 @@ namespace BloodLauncher
         Button WindowButton(string text, string name, bool danger = false) { var b = UiKit.Button(text, false, danger); b.AccessibleName = name; b.MinimumSize = new Size(36, 34); b.Size = new Size(36, 34); b.Font = Res.DisplayFont(text == "×" ? 13f : 11f, true); b.Padding = new Padding(0); return b; }
         void AttachDrag(Control c)
         {
-            c.MouseDown += (s, e) => { if (e.Button == MouseButtons.Left && WindowState == FormWindowState.Normal) { dragging = true; dragStart = new Point(e.X + ((Control)s).Left, e.Y + ((Control)s).Top); } };
-            c.MouseMove += (s, e) => { if (dragging) { Point p = PointToScreen(e.Location); Location = new Point(p.X - dragStart.X, p.Y - dragStart.Y); } };
+            c.MouseDown += (s, e) => { if (e.Button == MouseButtons.Left && WindowState == FormWindowState.Normal) { dragging = true; Point p = ((Control)s).PointToScreen(e.Location); dragStart = new Point(p.X - Left, p.Y - Top); } };
+            c.MouseMove += (s, e) => { if (dragging) { Point p = ((Control)s).PointToScreen(e.Location); Location = new Point(p.X - dragStart.X, p.Y - dragStart.Y); } };
             c.MouseUp += (a, b) => dragging = false; c.MouseDoubleClick += (a, b) => ToggleMaximize();
         }
         void UpdateWindowRegion()

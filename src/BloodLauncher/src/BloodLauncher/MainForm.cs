@@ -540,7 +540,7 @@ namespace BloodLauncher
                 BloodToast.Show(this, "Sign-in canceled — no account was saved.", "Blood account", B.GoldDeep);
             }
             catch (Exception ex) { ShowError(ex); if (string.IsNullOrWhiteSpace(Disk.State.Settings.MicrosoftClientId)) ShowPage("settings"); }
-            finally { progressBar.Visible = false; cancelButton.Visible = false; jobCts.Dispose(); jobCts = null; }
+            finally { jobCts.Dispose(); jobCts = null; SetBusy(false, null); }
         }
         void DeleteAccount(object s, EventArgs e)
         {
