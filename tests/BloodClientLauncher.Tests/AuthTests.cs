@@ -1,7 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BloodLauncher.Tests
@@ -62,6 +66,28 @@ namespace BloodLauncher.Tests
             Assert.NotEmpty((await Auth.For(account, CancellationToken.None)).Token);
             Auth.Remove(account);
             Assert.Contains("Sign in again", (await Assert.ThrowsAsync<IOException>(() => Auth.For(account, CancellationToken.None))).Message);
+        }
+
+        [Fact]
+        public void SignInThatFailsWhileAGameRunsKeepsStopGame()
+        {
+            Home.Fresh(); Disk.State.Settings.HideLauncher = false;
+            Profile p = Disk.NewProfile("Blood 26.2", "26.2", "fabric");
+            using (var form = new MainForm(Program.Options(new[] { "--page", "accounts" })))
+            using (var dismiss = new System.Windows.Forms.Timer { Interval = 100 })
+            using (var game = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+            {
+                const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                dismiss.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close(); };
+                form.Show(); dismiss.Start();
+                typeof(MainForm).GetMethod("AttachProcess", flags).Invoke(form, new object[] { game, p });
+                // No client ID: the sign-in stops with its message (closed by the timer) and ends its job.
+                typeof(MainForm).GetMethod("MicrosoftSignIn", flags).Invoke(form, new object[] { null, EventArgs.Empty });
+                Assert.Null(typeof(MainForm).GetField("jobCts", flags).GetValue(form));
+                Assert.True(((Control)typeof(MainForm).GetField("cancelButton", flags).GetValue(form)).Visible);
+                Assert.Equal("settings", typeof(MainForm).GetField("currentPage", flags).GetValue(form));
+                game.Kill();
+            }
         }
 
         [Fact]
