@@ -58,8 +58,6 @@ namespace BloodLauncher
             int dash = s.IndexOf('-');
             if (dash < 0) return string.Empty;
             string pre = s.Substring(dash + 1);
-            int plus = pre.IndexOf('+');
-            if (plus >= 0) pre = pre.Substring(0, plus);
             return pre;
         }
 
