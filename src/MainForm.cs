@@ -1,76 +1,171 @@
-using System;
-using System.Drawing;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
+using System; using System.Collections.Generic; using System.Diagnostics; using System.Drawing; using System.Drawing.Drawing2D; using System.IO; using System.Linq; using System.Threading; using System.Threading.Tasks; using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 namespace BloodLauncher
 {
-    public sealed partial class MainForm
+    public sealed partial class MainForm : Form
     {
-        private Control BuildPacks() { TableLayoutPanel a = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = Color.Transparent, Tag = "transparent" }; a.RowStyles.Add(new RowStyle(SizeType.Absolute, 46)); a.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); a.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); Panel top = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Tag = "transparent" }; packSearch = UiKit.TextBox(string.Empty); packSearch.AccessibleName = "Search Modrinth mods and modpacks"; packSearch.KeyDown += delegate (object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; SearchPacks(true); } }; top.Controls.Add(packSearch);
-            packType = UiKit.Combo(new[] { "Modpacks", "Mods" }); packType.AccessibleName = "Modrinth project type"; top.Controls.Add(packType);
-            packGame = UiKit.Combo(new[] { "All releases", "26.3", "26.2", "26.1.2", "26.1.1", "26.1", "1.21.11" }); top.Controls.Add(packGame);
-            packSort = UiKit.Combo(new[] { "Most downloads", "Relevance", "Most follows", "Newest", "Recently updated" }); top.Controls.Add(packSort);
-            Button search = UiKit.Button("Search", true, false); search.AutoSize = false; search.Padding = new Padding(8, 4, 8, 4); search.Click += delegate { SearchPacks(true); }; top.Controls.Add(search);
-            Button prev = UiKit.Button("Previous", false, false); prev.AutoSize = false; prev.Padding = new Padding(8, 4, 8, 4); prev.Click += delegate { packOffset = Math.Max(0, packOffset - 12); SearchPacks(false); }; top.Controls.Add(prev);
-            Button next = UiKit.Button("Next", false, false); next.AutoSize = false; next.Padding = new Padding(8, 4, 8, 4); next.Click += delegate { if (packOffset + packHits.Count < packTotal) packOffset += 12; SearchPacks(false); }; top.Controls.Add(next);
-            Button import = UiKit.Button("Import", false, false); import.AutoSize = false; import.Padding = new Padding(8, 4, 8, 4); import.AccessibleName = "Import .mrpack file"; import.Click += delegate { ImportOfficial(); }; top.Controls.Add(import);
-            Action layoutTop = delegate { int w = Math.Max(720, top.ClientSize.Width), gap = 6, edge = w; int[] widths = { 112, 64, 84, 84, 136, 112, 104 }; Control[] fixedControls = { import, next, prev, search, packSort, packGame, packType }; for (int i = 0; i < fixedControls.Length; i++) { edge -= widths[i]; fixedControls[i].SetBounds(edge, 5, widths[i], 34); edge -= gap; } packSearch.SetBounds(0, 5, Math.Max(120, edge), 34); }; top.Resize += delegate { layoutTop(); }; layoutTop(); a.Controls.Add(top, 0, 0);
-            packType.SelectedIndexChanged += delegate { packsLoaded = false; packVersions.Clear(); if (packVersionList != null) packVersionList.Items.Clear(); if (currentPage == "packs") { if (options.IsFixture) LoadFixturePacks(); else SearchPacks(true); } };
-            TableLayoutPanel main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = Color.Transparent, Tag = "transparent" }; main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 54)); main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 46)); packList = StyledList(); packList.SelectedIndexChanged += PackSelected; packList.DoubleClick += delegate { LoadPackVersions(); }; main.Controls.Add(UiKit.Card("Modrinth results", SlimList(packList)), 0, 0);
-            TableLayoutPanel right = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = Color.Transparent, Tag = "transparent", Padding = new Padding(10, 0, 0, 0) }; right.RowStyles.Add(new RowStyle(SizeType.Percent, 39)); right.RowStyles.Add(new RowStyle(SizeType.Percent, 34)); right.RowStyles.Add(new RowStyle(SizeType.Absolute, 38)); right.RowStyles.Add(new RowStyle(SizeType.Absolute, 48)); packDetails = Info("Select a pack, then load its versions."); right.Controls.Add(UiKit.Card("Project details", packDetails), 0, 0);
-            packVersionList = StyledList(); right.Controls.Add(UiKit.Card("Versions", SlimList(packVersionList)), 0, 1); packOptional = UiKit.Check("Include optional client files", false); right.Controls.Add(packOptional, 0, 2);
-            Button versions = UiKit.Button("Versions", false, false); versions.Click += delegate { LoadPackVersions(); };
-            Button install = UiKit.Button("Install", true, false); install.Click += delegate { InstallSelectedPack(); };
-            Button site = UiKit.Button("Modrinth", false, false); site.Click += delegate { PackHit h = SelectedPack(); if (h != null) try { UiKit.OpenUrl("https://modrinth.com/" + (SearchingMods() ? "mod/" : "modpack/") + Uri.EscapeDataString(string.IsNullOrEmpty(h.Slug) ? h.Id : h.Slug)); } catch (Exception ex) { ShowError(ex); } };
-            right.Controls.Add(Flow(versions, install, site), 0, 3); main.Controls.Add(right, 1, 0); a.Controls.Add(main, 0, 1);
-            packPageLabel = Info("Only client-compatible projects are requested. Modpacks create a checked profile; individual mods install into the selected profile, then Blood resolves compatible Fabric/Modrinth requirements automatically. Third-party mods still run code in Minecraft."); a.Controls.Add(packPageLabel, 0, 2); return PageShell("Mods & Packs", "Live Modrinth mods and modpacks · exact versions, loaders, hashes and dependencies are checked", a);
+        readonly ProgramOptions options;
+        readonly Dictionary<string, Control> pages = new Dictionary<string, Control>();
+        readonly Dictionary<string, NavButton> nav = new Dictionary<string, NavButton>();
+        Panel contentHost; Label statusLabel; Label headerAccount; Label headerGame; Label headerSearchHint; ProgressBar progressBar; Button cancelButton; Button headerQuickPlay; TextBox headerSearch; Panel headerCapsule; Timer openingTimer; OpeningOverlay openingOverlay;
+        double openingProgress; bool openingPlayed; string runningProfileId = string.Empty; string currentPage = "play";
+        CancellationTokenSource jobCts; Process gameProcess;
+        Bitmap markBitmap, dropBitmap, sceneBitmap, heroOwnedSkin, accountOwnedSkin;
+        HeroPanel hero; SkinView heroSkin, accountSkin; Label heroName, heroMeta, launchDetails, homeHint, heroReady1, heroReady2, heroIntro, installValue, installMeta, skinState, skinMeta, uiStateLabel;
+        Button launchButton, heroSkinButton;
+        Panel heroNamePlate, launchCard, heroSkinCard, installCardPanel, skinCardPanel, uiCardPanel;
+        Panel heroOrb;
+        FlowLayoutPanel jumpList;
+        ComboBox homeProfile, fileProfile, fileKind, packGame, packSort, packType;
+        ListBox profileList, accountList, fileList, packList, packVersionList;
+        Label profileDetails, accountDetails, packDetails, filePathLabel;
+        TextBox packSearch, consoleBox; CheckBox packOptional; Label packPageLabel;
+        Label dependencySummary; int packOffset, packTotal; bool packsLoaded; List<PackHit> packHits = new List<PackHit>(); List<object> packVersions = new List<object>();
+        TrackBar memorySlider; NumericUpDown memoryBox, downloadsBox, widthBox, heightBox;
+        CheckBox fullscreenCheck, hideCheck, reducedCheck, lightCheck, avatarCheck, startupCheck, autoDependencyCheck;
+        TextBox dataRootBox, javaPathBox, clientIdBox, extraJvmBox, updateChannelBox; ComboBox javaMajorBox, uiStyleBox;
+        bool refreshing, syncingSettings, closing; DeviceCodeDialog deviceDialog;
+        Point dragStart; bool dragging; Action layoutStatus;
+        readonly List<string> logLines = new List<string>();
+        public MainForm(ProgramOptions options)
+        {
+            this.options = options;
+            Palette.Refresh(Disk.State.Settings.Light); Motion.Reduced = Disk.State.Settings.ReducedMotion;
+            Text = "Blood Client Launcher — Beta"; StartPosition = FormStartPosition.CenterScreen; ClientSize = new Size(1280, 760); MinimumSize = new Size(960, 600);
+            FormBorderStyle = FormBorderStyle.None; BackColor = Palette.Bg; ForeColor = Palette.Text; Font = Res.Font(9f); KeyPreview = true;
+            AutoScaleMode = AutoScaleMode.None;
+            try { string iconPath = Res.PathFor("BloodLauncher.ico"); if (File.Exists(iconPath)) Icon = new Icon(iconPath); } catch { }
+            markBitmap = Res.Bitmap("mark.png"); dropBitmap = Res.Bitmap("drop.png"); sceneBitmap = Res.Bitmap("scene.png");
+            BuildShell(); BuildPages(); InitSettings(); Log.Line += OnLogLine;
+            openingTimer = new Timer { Interval = 16 }; openingTimer.Tick += OpeningTick;
+            Resize += (a, b) => { LayoutHero(); UpdateWindowRegion(); };
+            ShowPage(pages.ContainsKey(options.Page) ? options.Page : "play"); RefreshAll(); if (options.IsFixture) LoadFixturePacks();
         }
-        private Control BuildFiles() { TableLayoutPanel a = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = Color.Transparent, Tag = "transparent" }; a.RowStyles.Add(new RowStyle(SizeType.Absolute, 44)); a.RowStyles.Add(new RowStyle(SizeType.Absolute, 30)); a.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); a.RowStyles.Add(new RowStyle(SizeType.Absolute, 108)); a.RowStyles.Add(new RowStyle(SizeType.Absolute, 58));
-            TableLayoutPanel bar = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = Color.Transparent, Tag = "transparent" }; bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 58)); bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42)); bar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110)); bar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 124));
-            fileProfile = UiKit.Combo(new string[0]); fileProfile.Dock = DockStyle.Fill; fileProfile.SelectedIndexChanged += delegate { if (!refreshing) RefreshFiles(); }; bar.Controls.Add(fileProfile, 0, 0);
-            fileKind = UiKit.Combo(new[] { "Mods", "Resource packs", "Shader packs" }); fileKind.Dock = DockStyle.Fill; fileKind.SelectedIndexChanged += delegate { if (!refreshing) RefreshFiles(); }; bar.Controls.Add(fileKind, 1, 0);
-            Button refreshButton = UiKit.Button("Refresh", false, false); refreshButton.AutoSize = false; refreshButton.Dock = DockStyle.Fill; refreshButton.Click += delegate { RefreshFiles(); }; bar.Controls.Add(refreshButton, 2, 0);
-            Button openFolder = UiKit.Button("Open folder", false, false); openFolder.AutoSize = false; openFolder.Dock = DockStyle.Fill; openFolder.Click += delegate { string folder = CurrentFileFolder(); if (folder != null) UiKit.OpenFolder(folder); }; bar.Controls.Add(openFolder, 3, 0); a.Controls.Add(bar, 0, 0);
-            filePathLabel = Info("No profile"); a.Controls.Add(filePathLabel, 0, 1); fileList = StyledList(); a.Controls.Add(UiKit.Card("Profile content", SlimList(fileList)), 0, 2); dependencySummary = Info("Fabric dependency scan appears here."); a.Controls.Add(UiKit.Card("Dependency check", dependencySummary), 0, 3);
-            Button importButton = UiKit.Button("Import files", true, false); importButton.Click += delegate { ImportMany(fileKind.SelectedIndex == 0 ? "mods" : "packs"); }; Button dependency = UiKit.Button("Fix dependencies", true, false); dependency.Click += delegate { FixDependencies(); }; Button toggle = UiKit.Button("Enable / disable", false, false); toggle.Click += ToggleFile; Button delete = UiKit.Button("Delete file", false, true); delete.Click += DeleteFile; a.Controls.Add(Flow(importButton, dependency, toggle, delete), 0, 4);
-            return PageShell("Profile Files", "Manage files inside the selected profile. Fabric dependencies can be scanned and repaired automatically.", a);
+        void BuildShell()
+        {
+            var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = Palette.Bg, Tag = "bg" };
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 64f)); root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 36f));
+            root.Controls.Add(BuildHeader(), 0, 0);
+            var middle = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = Palette.Bg, Tag = "bg" };
+            middle.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 104f)); middle.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            middle.Controls.Add(BuildNav(), 0, 0);
+            contentHost = new Panel { Dock = DockStyle.Fill, BackColor = Palette.Bg, Tag = "bg" }; middle.Controls.Add(contentHost, 1, 0);
+            root.Controls.Add(middle, 0, 1);
+            root.Controls.Add(BuildStatus(), 0, 2); Controls.Add(root);
         }
-        private Control BuildConsole() { TableLayoutPanel a = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Color.Transparent, Tag = "transparent" }; a.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); a.RowStyles.Add(new RowStyle(SizeType.Absolute, 50)); consoleBox = new ThemedConsoleBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Font = new Font(FontFamily.GenericMonospace, 8.5f), BackColor = Palette.Input, ForeColor = Palette.Text, BorderStyle = BorderStyle.None, Tag = "input", AccessibleName = "Launcher and game console" }; a.Controls.Add(UiKit.Card("Console (credentials are redacted)", new SlimConsoleHost(consoleBox)), 0, 0); Button clear = UiKit.Button("Clear view", false, false); clear.Click += delegate { logLines.Clear(); consoleBox.Clear(); }; Button copy = UiKit.Button("Copy visible", false, false); copy.Click += delegate { if (consoleBox.TextLength > 0) Clipboard.SetText(consoleBox.Text); }; Button diag = UiKit.Button("Export diagnostics", true, false); diag.Click += delegate { ExportDiagnostics(); }; Button open = UiKit.Button("Open log folder", false, false); open.Click += delegate { UiKit.OpenFolder(Disk.Root); }; a.Controls.Add(Flow(clear, copy, diag, open), 0, 1); return PageShell("Console", "Installer, loader and game output. Access and refresh tokens are redacted before display.", a); }
-        private Panel SettingsRow(string label, Control control, string help = "") { TableLayoutPanel row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, AutoSize = false, Height = 58, BackColor = Color.Transparent, Tag = "transparent", Padding = new Padding(0, 4, 0, 1) }; row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 46)); row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 54)); row.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); row.RowStyles.Add(new RowStyle(SizeType.Absolute, 8)); TableLayoutPanel text = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Color.Transparent, Tag = "transparent" }; text.Controls.Add(UiKit.Label(label, 9, true, false), 0, 0); if (help.Length > 0) text.Controls.Add(UiKit.Label(help, 8, false, true), 0, 1); control.Dock = DockStyle.Fill; row.Controls.Add(text, 0, 0); row.Controls.Add(control, 1, 0); DividerLine divider = UiKit.Divider("panel", false); row.Controls.Add(divider, 0, 1); row.SetColumnSpan(divider, 2); return row; }
-        private TableLayoutPanel SettingsBody(int rows) { TableLayoutPanel t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = rows, BackColor = Color.Transparent, Tag = "transparent" }; t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); for (int i = 0; i < rows; i++) t.RowStyles.Add(new RowStyle(SizeType.Absolute, 58)); return t; }
-        private Control BuildSettings() { SlimScrollHost scroll = new SlimScrollHost { Dock = DockStyle.Fill, BackColor = Color.Transparent, Tag = "transparent" }; FlowLayoutPanel stack = new FlowLayoutPanel { Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Width = 1060, BackColor = Color.Transparent, Tag = "transparent", Padding = new Padding(0, 0, 18, 20) }; scroll.Resize += delegate { stack.Width = Math.Max(620, scroll.ClientSize.Width - 24); };
-            memorySlider = new TrackBar { Dock = DockStyle.Fill, Minimum = 1024, Maximum = 16384, TickFrequency = 512, SmallChange = 256, LargeChange = 512, TickStyle = TickStyle.None, BackColor = Palette.Panel, Tag = "input", AccessibleName = "Memory slider" }; memorySlider.ValueChanged += delegate { if (syncingSettings) return; syncingSettings = true; memoryBox.Value = memorySlider.Value; syncingSettings = false; };
-            memoryBox = new NumericUpDown { Dock = DockStyle.Fill, Minimum = 1024, Maximum = 16384, Increment = 256, BackColor = Palette.Input, ForeColor = Palette.Text, BorderStyle = BorderStyle.FixedSingle, Tag = "input", AccessibleName = "Memory in megabytes" }; memoryBox.ValueChanged += delegate { if (syncingSettings) return; syncingSettings = true; memorySlider.Value = (int)memoryBox.Value; syncingSettings = false; };
-            TableLayoutPanel memory = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = Color.Transparent, Tag = "transparent" }; memory.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); memory.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110)); memory.Controls.Add(memorySlider, 0, 0); memory.Controls.Add(memoryBox, 1, 0);
-            downloadsBox = new NumericUpDown { Dock = DockStyle.Fill, Minimum = 1, Maximum = 6, BackColor = Palette.Input, ForeColor = Palette.Text, BorderStyle = BorderStyle.FixedSingle, Tag = "input", AccessibleName = "Simultaneous downloads" };
-            autoDependencyCheck = UiKit.Check("Check and download compatible dependencies automatically", true);
-            TableLayoutPanel performance = SettingsBody(3);
-            performance.Controls.Add(SettingsRow("Memory allocation (MiB)", memory, "2 GiB is the low-end beta default. Leave memory for Windows and your GPU driver."));
-            performance.Controls.Add(SettingsRow("Simultaneous downloads", downloadsBox, "Capped at 6 to avoid saturating slower PCs and connections."));
-            performance.Controls.Add(SettingsRow("Mod dependencies", autoDependencyCheck, "Scans Fabric JARs before launch; downloads only provable compatible files."));
-            Panel performanceCard = UiKit.Card("Performance", performance); performanceCard.Dock = DockStyle.None; performanceCard.Size = new Size(1040, 242); stack.Controls.Add(performanceCard);
-            widthBox = new NumericUpDown { Dock = DockStyle.Fill, Minimum = 854, Maximum = 7680, BackColor = Palette.Input, ForeColor = Palette.Text, BorderStyle = BorderStyle.FixedSingle, Tag = "input" }; heightBox = new NumericUpDown { Dock = DockStyle.Fill, Minimum = 480, Maximum = 4320, BackColor = Palette.Input, ForeColor = Palette.Text, BorderStyle = BorderStyle.FixedSingle, Tag = "input" }; TableLayoutPanel size = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = Color.Transparent, Tag = "transparent" }; size.Controls.Add(widthBox, 0, 0); size.Controls.Add(heightBox, 1, 0); fullscreenCheck = UiKit.Check("Start game fullscreen", false); hideCheck = UiKit.Check("Minimize launcher while game runs", true); reducedCheck = UiKit.Check("Skip one-time opening animation", false); lightCheck = UiKit.Check("Light launcher theme", false); avatarCheck = UiKit.Check("Show local skin on Play screen", true); startupCheck = UiKit.Check("Start with Windows (current user)", false);
-            uiStyleBox = UiKit.Combo(new[] { "Blood UI", "Normal Minecraft" });
-            TableLayoutPanel window = SettingsBody(4);
-            window.Controls.Add(SettingsRow("Game window width × height", size, "Applies on next launch when fullscreen is off."));
-            window.Controls.Add(SettingsRow("Minecraft interface", uiStyleBox, "Blood UI = custom menus/HUD. Normal = vanilla, plus a Use Blood UI button."));
-            window.Controls.Add(Flow(fullscreenCheck, hideCheck, reducedCheck));
-            window.Controls.Add(Flow(lightCheck, avatarCheck, startupCheck));
-            Panel windowCard = UiKit.Card("Game window & interface", window); windowCard.Dock = DockStyle.None; windowCard.Size = new Size(1040, 298); stack.Controls.Add(windowCard);
-            dataRootBox = UiKit.TextBox(string.Empty); javaPathBox = UiKit.TextBox(string.Empty); clientIdBox = UiKit.TextBox(string.Empty); extraJvmBox = UiKit.TextBox(string.Empty); updateChannelBox = UiKit.TextBox(string.Empty); javaMajorBox = UiKit.Combo(new[] { "21", "25" }); javaMajorBox.SelectedItem = "25";
-            TableLayoutPanel paths = SettingsBody(3);
-            paths.Controls.Add(SettingsRow("Game data directory", PathButtons(dataRootBox, true, false), "Changing this with existing profiles does not move their worlds."));
-            paths.Controls.Add(SettingsRow("Java executable (blank = automatic)", PathButtons(javaPathBox, false, true), "Automatic runtimes are verified Azul Java 21/25 downloads for Windows x64."));
-            TableLayoutPanel javaTest = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = Color.Transparent, Tag = "transparent" }; javaMajorBox.Dock = DockStyle.Fill; javaTest.Controls.Add(javaMajorBox, 0, 0); Button testJava = UiKit.Button("Test Java", false, false); testJava.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right; testJava.Height = 34; testJava.Click += delegate { ProbeSelectedJava(); }; javaTest.Controls.Add(testJava, 1, 0); paths.Controls.Add(SettingsRow("Required Java major to test", javaTest, string.Empty));
-            Panel pathsCard = UiKit.Card("Directories & Java", paths); pathsCard.Dock = DockStyle.None; pathsCard.Size = new Size(1040, 242); stack.Controls.Add(pathsCard);
-            TableLayoutPanel auth = SettingsBody(3); auth.Controls.Add(SettingsRow("Microsoft public application (client) ID", clientIdBox, "Publisher configuration only. A GUID is public; never enter a password, secret or token.")); auth.Controls.Add(SettingsRow("Advanced Java GC options", extraJvmBox, "Only a small documented GC allowlist. Agents, commands and path overrides are rejected.")); auth.Controls.Add(SettingsRow("Launcher update channel (HTTPS JSON, optional)", updateChannelBox, "Verified update checks only. The JSON must give version, url and sha256 on an approved HTTPS host.")); Panel authCard = UiKit.Card("Accounts & advanced", auth); authCard.Dock = DockStyle.None; authCard.Size = new Size(1040, 242); stack.Controls.Add(authCard);
-            Button maintenance = UiKit.Button("Maintenance & updates", true, false); maintenance.Click += delegate { using (MaintenanceForm form = new MaintenanceForm(RefreshAll)) form.ShowDialog(this); }; Button save = UiKit.Button("Save settings", true, false); save.Click += SaveSettings; Button diag = UiKit.Button("Export diagnostics", false, false); diag.Click += delegate { ExportDiagnostics(); }; Button cache = UiKit.Button("Clear download cache", false, false); cache.Click += ClearCache; Button data = UiKit.Button("Open app data", false, false); data.Click += delegate { UiKit.OpenFolder(Disk.Root); }; Button game = UiKit.Button("Open game data", false, false); game.Click += delegate { UiKit.OpenFolder(Disk.State.Settings.DataRoot); }; FlowLayoutPanel tools = Flow(maintenance, save, diag, cache, data, game); Panel toolsCard = UiKit.Card("Tools", tools); toolsCard.Dock = DockStyle.None; toolsCard.Size = new Size(1040, 124); stack.Controls.Add(toolsCard);
-            foreach (Control child in stack.Controls) { child.Width = 1040; child.Margin = new Padding(0, 0, 0, 14); }
-            scroll.Resize += delegate { foreach (Control child in stack.Controls) child.Width = Math.Max(600, stack.Width - 22); };
-            scroll.Attach(stack);
-            return PageShell("Settings", "Low-end defaults, verified downloads and no administrator requirement", scroll); }
+        Panel BuildHeader()
+        {
+            var header = new ChromePanel { Dock = DockStyle.Fill, Edge = "bottom", Tag = "panel" };
+            var mark = new PictureBox { Image = markBitmap, SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(14, 8), Size = new Size(48, 48), BackColor = Color.Transparent, AccessibleName = "Blood Client Drop Cube logo" }; header.Controls.Add(mark);
+            var title = UiKit.DisplayLabel("blood", 19f, true); title.ForeColor = Palette.Accent; title.Tag = "accent"; title.Location = new Point(69, 10); header.Controls.Add(title);
+            var client = UiKit.DisplayLabel("client", 19f, true); client.Location = new Point(145, 10); header.Controls.Add(client);
+            var beta = UiKit.Label("LAUNCHER  ·  " + "v0.3.0-beta.3".ToUpperInvariant(), 7.5f, true, true); beta.Location = new Point(71, 41); header.Controls.Add(beta);
+            headerCapsule = new RoundedPanel { Kind = "panel2", Radius = 22f, Tag = "panel2" };
+            headerQuickPlay = UiKit.Button("▶", true); headerQuickPlay.AutoSize = false; headerQuickPlay.Size = new Size(38, 32); headerQuickPlay.MinimumSize = new Size(38, 32); headerQuickPlay.Location = new Point(5, 5); headerQuickPlay.Font = Res.DisplayFont(11f, true); headerQuickPlay.AccessibleName = "Quick play selected profile"; headerQuickPlay.Click += LaunchClicked; headerCapsule.Controls.Add(headerQuickPlay);
+            headerSearch = UiKit.TextBox(string.Empty); headerSearch.BorderStyle = BorderStyle.None; headerSearch.BackColor = Palette.Panel2; headerSearch.AccessibleName = "Search profiles, packs and files";
+            headerSearch.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; HeaderSearchSubmitted(); } }; headerCapsule.Controls.Add(headerSearch);
+            headerSearchHint = UiKit.Label("Ctrl K", 7.5f, true, true); headerSearchHint.AutoSize = false; headerSearchHint.TextAlign = ContentAlignment.MiddleCenter;
+            headerCapsule.Controls.Add(headerSearchHint);
+            header.Controls.Add(headerCapsule);
+            var divider = new DividerLine { Surface = "panel", Vertical = true, Tag = "panel" }; header.Controls.Add(divider);
+            headerAccount = UiKit.Label("No account", 8.8f, true); headerAccount.Anchor = AnchorStyles.Top | AnchorStyles.Right; headerAccount.AutoSize = false; headerAccount.Size = new Size(300, 20); headerAccount.TextAlign = ContentAlignment.MiddleRight; header.Controls.Add(headerAccount);
+            headerGame = UiKit.Label("No profile", 8f, false, true); headerGame.Anchor = AnchorStyles.Top | AnchorStyles.Right; headerGame.AutoSize = false; headerGame.Size = new Size(300, 18); headerGame.TextAlign = ContentAlignment.MiddleRight; header.Controls.Add(headerGame);
+            var min = WindowButton("-", "Minimize"); min.Click += (a, b) => WindowState = FormWindowState.Minimized; header.Controls.Add(min);
+            var max = WindowButton("□", "Maximize or restore"); max.Click += (a, b) => ToggleMaximize(); header.Controls.Add(max);
+            var close = WindowButton("×", "Close", true); close.Click += (a, b) => Close(); header.Controls.Add(close);
+            header.Resize += (a, b) =>
+            {
+                client.Location = new Point(title.Right + 6, 10); beta.Location = new Point(title.Left + 2, 41);
+                close.Location = new Point(header.Width - 50, 14); max.Location = new Point(header.Width - 94, 14); min.Location = new Point(header.Width - 138, 14);
+                int identityWidth = header.Width < 1100 ? 218 : 292;
+                int chromeRight = Math.Max(570, header.Width - 158 - identityWidth);
+                int capsuleLeft = 292; int capsuleWidth = Math.Max(205, chromeRight - capsuleLeft - 18);
+                headerCapsule.SetBounds(capsuleLeft, 10, capsuleWidth, 44);
+                headerQuickPlay.SetBounds(5, 6, 38, 32);
+                headerSearchHint.SetBounds(Math.Max(120, capsuleWidth - 58), 0, 52, 44);
+                headerSearch.SetBounds(50, 10, Math.Max(60, capsuleWidth - 112), 24);
+                divider.SetBounds(chromeRight - 12, 12, 9, 40);
+                headerAccount.SetBounds(chromeRight, 11, identityWidth, 20); headerGame.SetBounds(chromeRight, 34, identityWidth, 18);
+            };
+            AttachDrag(header); AttachDrag(title); AttachDrag(client); AttachDrag(beta); AttachDrag(mark); AttachDrag(headerCapsule); AttachDrag(headerAccount); AttachDrag(headerGame);
+            return header;
+        }
+        Button WindowButton(string text, string name, bool danger = false) { var b = UiKit.Button(text, false, danger); b.AccessibleName = name; b.MinimumSize = new Size(36, 34); b.Size = new Size(36, 34); b.Font = Res.DisplayFont(text == "×" ? 13f : 11f, true); b.Padding = new Padding(0); return b; }
+        void AttachDrag(Control c)
+        {
+            c.MouseDown += (s, e) => { if (e.Button == MouseButtons.Left && WindowState == FormWindowState.Normal) { dragging = true; Point p = ((Control)s).PointToScreen(e.Location); dragStart = new Point(p.X - Left, p.Y - Top); } };
+            c.MouseMove += (s, e) => { if (dragging) { Point p = ((Control)s).PointToScreen(e.Location); Location = new Point(p.X - dragStart.X, p.Y - dragStart.Y); } };
+            c.MouseUp += (a, b) => dragging = false; c.MouseDoubleClick += (a, b) => ToggleMaximize();
+        }
+        void UpdateWindowRegion()
+        {
+            try
+            {
+                if (WindowState == FormWindowState.Maximized) { if (Region != null) { var r = Region; Region = null; r.Dispose(); } return; }
+                if (Width <= 4 || Height <= 4) return;
+                var old = Region; using (var path = Gfx.Rounded(new RectangleF(0, 0, Width, Height), 18f)) Region = new Region(path); if (old != null) old.Dispose();
+            }
+            catch { }
+        }
+        void ToggleMaximize() { WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; LayoutHero(); UpdateWindowRegion(); }
+        Panel BuildNav()
+        {
+            var panel = new ChromePanel { Dock = DockStyle.Fill, Edge = "right", Flat = true, Tag = "panel" };
+            var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(4, 10, 4, 8), BackColor = Color.Transparent, Tag = "transparent" };
+            AddNav(flow, "play", "PLAY"); AddNav(flow, "profiles", "PROFILES"); AddNav(flow, "accounts", "ACCOUNTS"); AddNav(flow, "packs", "MODPACKS"); AddNav(flow, "files", "FILES"); AddNav(flow, "console", "CONSOLE"); AddNav(flow, "settings", "SETTINGS");
+            panel.Controls.Add(flow);
+            return panel;
+        }
+        void AddNav(FlowLayoutPanel flow, string page, string label)
+        {
+            var b = new NavButton(page, label); b.Click += (a, e) => ShowPage(page);
+            nav[page] = b; flow.Controls.Add(b);
+        }
+        Panel BuildStatus()
+        {
+            var panel = new ChromePanel { Dock = DockStyle.Fill, Edge = "top", Tag = "panel" };
+            var version = UiKit.Label("v0.3.0-beta.3", 8f, false, true); version.AutoSize = false; version.TextAlign = ContentAlignment.MiddleLeft; panel.Controls.Add(version);
+            var divider = new DividerLine { Surface = "panel", Vertical = true, Tag = "panel" }; panel.Controls.Add(divider);
+            statusLabel = UiKit.Label("Ready", 8.5f, true, true); statusLabel.AutoSize = false; statusLabel.AutoEllipsis = true; statusLabel.TextAlign = ContentAlignment.MiddleLeft; panel.Controls.Add(statusLabel);
+            progressBar = new ProgressBar { Style = ProgressBarStyle.Blocks, Value = 0, Visible = false, Tag = "input" }; panel.Controls.Add(progressBar);
+            cancelButton = UiKit.Button("Cancel"); cancelButton.MinimumSize = new Size(84, 26); cancelButton.Visible = false; cancelButton.Click += CancelClicked; panel.Controls.Add(cancelButton);
+            layoutStatus = delegate
+            {
+                int w = Math.Max(340, panel.Width); int h = Math.Max(26, panel.Height);
+                version.SetBounds(14, 0, 112, h);
+                divider.SetBounds(130, 5, 9, Math.Max(8, h - 10));
+                int statusRight = w - (cancelButton.Visible ? 108 : 10) - (progressBar.Visible ? 178 : 0);
+                statusLabel.SetBounds(148, 0, Math.Max(80, statusRight - 154), h);
+                if (progressBar.Visible) progressBar.SetBounds(w - (cancelButton.Visible ? 286 : 188), 5, 170, Math.Max(14, h - 10)); else progressBar.SetBounds(w - 2, 2, 0, 0);
+                if (cancelButton.Visible) cancelButton.SetBounds(w - 102, 3, 94, Math.Max(22, h - 6)); else cancelButton.SetBounds(w - 2, 2, 0, 0);
+            };
+            panel.Resize += (a, b) => layoutStatus();
+            layoutStatus(); return panel;
+        }
+        void BuildPages()
+        {
+            pages["play"] = BuildPlay(); pages["profiles"] = BuildProfiles(); pages["accounts"] = BuildAccounts(); pages["packs"] = BuildPacks(); pages["files"] = BuildFiles(); pages["console"] = BuildConsole(); pages["settings"] = BuildSettings();
+        }
+        Control PageShell(string title, string subtitle, Control body)
+        {
+            var shell = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, BackColor = Palette.Bg, Padding = new Padding(24, 18, 24, 20), Tag = "bg" };
+            shell.RowStyles.Add(new RowStyle(SizeType.Absolute, 64f)); shell.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+            var head = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent, Tag = "transparent" };
+            var accent = new RoundedPanel { Kind = "accent", Radius = 2f, Tag = "accent" }; accent.SetBounds(0, 3, 4, 37); head.Controls.Add(accent);
+            var t = UiKit.DisplayLabel(title, 23f, true); t.Location = new Point(14, 0); head.Controls.Add(t);
+            var s = UiKit.Label(subtitle, 8.8f, false, true); s.Location = new Point(16, 38); head.Controls.Add(s);
+            var divider = UiKit.Divider("bg", false); divider.Dock = DockStyle.None; head.Controls.Add(divider);
+            head.Resize += (a, b) => divider.SetBounds(0, Math.Max(50, head.Height - 7), Math.Max(1, head.Width), 9);
+            shell.Controls.Add(head, 0, 0); body.Dock = DockStyle.Fill; shell.Controls.Add(body, 0, 1); return shell;
+        }
+        FlowLayoutPanel Flow(params Control[] controls)
+        {
+            var f = new FlowLayoutPanel { Dock = DockStyle.Fill, Height = 44, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoScroll = false, BackColor = Color.Transparent, Tag = "transparent", Padding = new Padding(0, 2, 0, 0) };
+            foreach (var c in controls) { c.Margin = c is Button ? new Padding(0, 0, 8, 7) : new Padding(0, 3, 12, 5); f.Controls.Add(c); }
+            return f;
+        }
+        ListBox StyledList() { return new ThemedListBox { Dock = DockStyle.Fill, Font = Res.UiFont(9.2f, FontWeight.Medium), BackColor = Palette.Panel, ForeColor = Palette.Text, BorderStyle = BorderStyle.None, IntegralHeight = false, ItemHeight = 25, HorizontalScrollbar = false, HorizontalExtent = 0, Tag = "input" }; }
+        Control SlimList(ListBox list) { return new SlimListHost(list); }
+        Label Info(string text = "") { var l = UiKit.Label(text, 9f, false, true); l.Font = Res.UiFont(9f, FontWeight.Regular); l.Dock = DockStyle.Fill; l.AutoSize = false; l.Size = new Size(10, 10); l.Padding = new Padding(1, 2, 2, 0); l.Tag = "muted"; return l; }
     }
 }
