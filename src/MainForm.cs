@@ -59,7 +59,7 @@ namespace BloodLauncher
             var mark = new PictureBox { Image = markBitmap, SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(14, 8), Size = new Size(48, 48), BackColor = Color.Transparent, AccessibleName = "Blood Client Drop Cube logo" }; header.Controls.Add(mark);
             var title = UiKit.DisplayLabel("blood", 19f, true); title.ForeColor = Palette.Accent; title.Tag = "accent"; title.Location = new Point(69, 10); header.Controls.Add(title);
             var client = UiKit.DisplayLabel("client", 19f, true); client.Location = new Point(145, 10); header.Controls.Add(client);
-            var beta = UiKit.Label("LAUNCHER  ·  " + "v0.3.0-beta.3".ToUpperInvariant(), 7.5f, true, true); beta.Location = new Point(71, 41); header.Controls.Add(beta);
+            var beta = UiKit.Label("LAUNCHER  ·  " + AppInfo.DisplayVersion.ToUpperInvariant(), 7.5f, true, true); beta.Location = new Point(71, 41); header.Controls.Add(beta);
             headerCapsule = new RoundedPanel { Kind = "panel2", Radius = 22f, Tag = "panel2" };
             headerQuickPlay = UiKit.Button("▶", true); headerQuickPlay.AutoSize = false; headerQuickPlay.Size = new Size(38, 32); headerQuickPlay.MinimumSize = new Size(38, 32); headerQuickPlay.Location = new Point(5, 5); headerQuickPlay.Font = Res.DisplayFont(11f, true); headerQuickPlay.AccessibleName = "Quick play selected profile"; headerQuickPlay.Click += LaunchClicked; headerCapsule.Controls.Add(headerQuickPlay);
             headerSearch = UiKit.TextBox(string.Empty); headerSearch.BorderStyle = BorderStyle.None; headerSearch.BackColor = Palette.Panel2; headerSearch.AccessibleName = "Search profiles, packs and files";
@@ -124,7 +124,7 @@ namespace BloodLauncher
         Panel BuildStatus()
         {
             var panel = new ChromePanel { Dock = DockStyle.Fill, Edge = "top", Tag = "panel" };
-            var version = UiKit.Label("v0.3.0-beta.3", 8f, false, true); version.AutoSize = false; version.TextAlign = ContentAlignment.MiddleLeft; panel.Controls.Add(version);
+            var version = UiKit.Label(AppInfo.DisplayVersion, 8f, false, true); version.AutoSize = false; version.TextAlign = ContentAlignment.MiddleLeft; panel.Controls.Add(version);
             var divider = new DividerLine { Surface = "panel", Vertical = true, Tag = "panel" }; panel.Controls.Add(divider);
             statusLabel = UiKit.Label("Ready", 8.5f, true, true); statusLabel.AutoSize = false; statusLabel.AutoEllipsis = true; statusLabel.TextAlign = ContentAlignment.MiddleLeft; panel.Controls.Add(statusLabel);
             progressBar = new ProgressBar { Style = ProgressBarStyle.Blocks, Value = 0, Visible = false, Tag = "input" }; panel.Controls.Add(progressBar);
