@@ -293,11 +293,11 @@ namespace BloodLauncher
             if (installValue != null) installValue.Text = profile == null ? "No profile" : preparedPlan ? "Verified cache ready" : "Ready to prepare";
             if (installMeta != null) installMeta.Text = profile == null ? "Create a profile to begin." :
                 preparedPlan ? "Game libraries, assets and loader were verified previously." : "Game, Java, loader and hashes are installed and verified on Play.";
-            bool skin = false;
+            bool hasSkin = false;
             if (account != null && account.SkinPath != string.Empty)
-                try { skin = File.Exists(Disk.Safe(Path.Combine(Disk.Root, "skins"), account.SkinPath)); } catch { }
-            if (skinState != null) skinState.Text = account == null ? "No account" : skin ? "Equipped for Blood" : "No local skin";
-            if (skinMeta != null) skinMeta.Text = skin ? account.SkinModel + " · skin only, frozen mid-punch. Local appearance only." :
+                try { hasSkin = File.Exists(Disk.Safe(Path.Combine(Disk.Root, "skins"), account.SkinPath)); } catch { }
+            if (skinState != null) skinState.Text = account == null ? "No account" : hasSkin ? "Equipped for Blood" : "No local skin";
+            if (skinMeta != null) skinMeta.Text = hasSkin ? account.SkinModel + " · skin only, frozen mid-punch. Local appearance only." :
                 "Import a skin in Accounts. The preview shows only that skin, frozen in a punch pose.";
             if (uiStateLabel != null) uiStateLabel.Text = InterfaceText();
             launchDetails.Text = profile == null ? "No profile selected" :
