@@ -183,12 +183,12 @@ namespace BloodLauncher
             heroSkin.SetBounds(9, 54, Math.Max(80, skinWidth - 18), Math.Max(120, skinHeight - 108));
             heroSkinButton.SetBounds(38, Math.Max(180, skinHeight - 46), Math.Max(90, skinWidth - 76), 34);
 
-            bool compact = richPanels && height >= 350;
+            bool showStatusCards = richPanels && height >= 350;
             int statusW = 288, statusX = width - 314, orbSize = 76;
-            if (installCardPanel != null) { installCardPanel.Visible = compact; installCardPanel.SetBounds(statusX, 16, statusW, 102); }
-            if (skinCardPanel != null) { skinCardPanel.Visible = compact; skinCardPanel.SetBounds(statusX, 126, statusW, 98); }
-            if (uiCardPanel != null) { uiCardPanel.Visible = compact; uiCardPanel.SetBounds(statusX, 232, statusW, 90); }
-            if (heroOrb != null) { heroOrb.Visible = compact; heroOrb.SetBounds(statusX + (statusW - orbSize) / 2, 332, orbSize, orbSize); }
+            if (installCardPanel != null) { installCardPanel.Visible = showStatusCards; installCardPanel.SetBounds(statusX, 16, statusW, 102); }
+            if (skinCardPanel != null) { skinCardPanel.Visible = showStatusCards; skinCardPanel.SetBounds(statusX, 126, statusW, 98); }
+            if (uiCardPanel != null) { uiCardPanel.Visible = showStatusCards; uiCardPanel.SetBounds(statusX, 232, statusW, 90); }
+            if (heroOrb != null) { heroOrb.Visible = showStatusCards; heroOrb.SetBounds(statusX + (statusW - orbSize) / 2, 332, orbSize, orbSize); }
             if (installValue != null) installValue.Size = new Size(statusW - 32, 24);
             if (installMeta != null) installMeta.Size = new Size(statusW - 32, 36);
             if (skinState != null) skinState.Size = new Size(statusW - 32, 23);
