@@ -17,7 +17,7 @@ using System.Windows.Forms;
 
 namespace BloodLauncher
 {
-    public static partial class DependencyResolver
+    public static class DependencyResolver
     {
         private static readonly Dictionary<string, string> KnownSlugs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
             { "fabric", "fabric-api" }, { "fabric-api", "fabric-api" }, { "cloth-config", "cloth-config" }, { "cloth_config", "cloth-config" },
