@@ -121,7 +121,7 @@ namespace BloodLauncher
             return new Parsed { Core = core, Specified = core.Length };
         }
 
-        private static bool Token(string actual, string token)
+        private static bool SatisfiesToken(string actual, string token)
         {
             token = (token ?? string.Empty).Trim();
             if (token.Length == 0 || token == "*") return true;
@@ -157,7 +157,7 @@ namespace BloodLauncher
             foreach (string range in values)
             {
                 string[] tokens = Regex.Replace(range, @"([<>=~^])\s+", "$1").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (tokens.Length > 0 && tokens.All(token => Token(actual, token))) return true;
+                if (tokens.Length > 0 && tokens.All(token => SatisfiesToken(actual, token))) return true;
             }
             return false;
         }
