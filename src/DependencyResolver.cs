@@ -131,11 +131,11 @@ namespace BloodLauncher
                     }
                 }
                 if (depth >= 2) return;
-                var entries = 0;
+                var nestedJars = 0;
                 foreach (var child in archive.Entries)
                 {
                     if (!child.FullName.StartsWith("META-INF/jars/", StringComparison.OrdinalIgnoreCase) || !child.FullName.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)) continue;
-                    if (++entries > 256 || child.Length < 0 || child.Length > 64L * 1048576L) continue;
+                    if (++nestedJars > 256 || child.Length < 0 || child.Length > 64L * 1048576L) continue;
                     try { using (var input = child.Open()) using (var nested = new MemoryStream()) { input.CopyTo(nested); nested.Position = 0; ParseJar(nested, path, fileName, true, depth + 1, output); } }
                     catch { }
                 }
