@@ -215,7 +215,7 @@ namespace BloodLauncher
             if (File.Exists(full) && (File.GetAttributes(full) & FileAttributes.ReparsePoint) != 0) throw new IOException("Linked destination file is not allowed.");
             return full;
         }
-        public static string Hash(string path, string algorithm) { using (HashAlgorithm h = global::System.Security.Cryptography.HashAlgorithm.Create(algorithm)) using (FileStream fs = File.OpenRead(path)) return Hex(h.ComputeHash(fs)); }
+        public static string Hash(string path, string algorithm) { using (HashAlgorithm h = HashAlgorithm.Create(algorithm)) using (FileStream fs = File.OpenRead(path)) return Hex(h.ComputeHash(fs)); }
         public static long Space(string root) { return new DriveInfo(root).AvailableFreeSpace; }
         public static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
         public static string OfflineUuid(string name)
