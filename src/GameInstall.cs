@@ -51,9 +51,9 @@ namespace BloodLauncher {
 
     public static async Task<LaunchPlan> Prepare(Profile p,Action<string> progress,CancellationToken ct){
       string root=Disk.Instance(p);Directory.CreateDirectory(root);
-      string cacheKey=Path.Combine(root,".blood-launch-plan.json");
-      if(File.Exists(cacheKey)) {
-        try{var cached=J.Serializer().Deserialize<LaunchPlan>(File.ReadAllText(cacheKey));
+      string planFile=Path.Combine(root,".blood-launch-plan.json");
+      if(File.Exists(planFile)) {
+        try{var cached=J.Serializer().Deserialize<LaunchPlan>(File.ReadAllText(planFile));
           if(cached.Fingerprint==Fingerprint(p)&&cached.Classpath.All(File.Exists)&&
              (!p.Blood||p.Loader!="fabric"||!Pins.ContainsKey(p.Game)||
               (File.Exists(Path.Combine(root,"mods","bloodclient-0.12.0-alpha.7+mc"+p.Game+".jar"))&&Directory.Exists(Path.Combine(root,"mods"))&&Directory.GetFiles(Path.Combine(root,"mods"),"fabric-api-*.jar").Any()))){
@@ -134,7 +134,7 @@ namespace BloodLauncher {
       if(p.Blood&&p.Loader=="fabric"&&Pins.ContainsKey(p.Game))
         await Blood(p,ct);
       string javaAfter=await GameInstall.Java(plan.Java,progress,ct);
-      Disk.Atomic(cacheKey,J.Stringify(plan));
+      Disk.Atomic(planFile,J.Stringify(plan));
       progress("Installation verified. Ready to launch.");
       return plan;
     }
