@@ -133,7 +133,7 @@ namespace BloodLauncher {
       progress("Installing "+total+" game assets. First launch needs internet and disk space…");await Net.Batch(jobs,Disk.State.Settings.Downloads,ct);
       if(p.Blood&&p.Loader=="fabric"&&Pins.ContainsKey(p.Game))
         await Blood(p,ct);
-      string javaAfter=await GameInstall.Java(plan.Java,progress,ct);
+      await Java(plan.Java,progress,ct);
       Disk.Atomic(planFile,J.Stringify(plan));
       progress("Installation verified. Ready to launch.");
       return plan;
