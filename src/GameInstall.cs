@@ -83,8 +83,8 @@ namespace BloodLauncher {
         if(!Regex.IsMatch(lv,"^[0-9A-Za-z._+-]+$"))throw new IOException("Invalid loader version.");
         if(p.Loader=="fabric"&&p.Game=="26.2"&&lv!="0.19.3")throw new IOException("Blood's 26.2 profile requires Fabric Loader 0.19.3.");
         progress("Installing "+p.Loader+" "+lv+"…");
-        string listProfile=(p.Loader=="fabric"?"https://meta.fabricmc.net/v2":"https://meta.quiltmc.org/v3")+"/versions/loader/"+Uri.EscapeDataString(p.Game)+"/"+Uri.EscapeDataString(lv)+"/profile/json";
-        modern=await Net.Json(listProfile,ct);
+        string profileUrl=(p.Loader=="fabric"?"https://meta.fabricmc.net/v2":"https://meta.quiltmc.org/v3")+"/versions/loader/"+Uri.EscapeDataString(p.Game)+"/"+Uri.EscapeDataString(lv)+"/profile/json";
+        modern=await Net.Json(profileUrl,ct);
       } else if(p.Loader=="forge"||p.Loader=="neoforge"){
         var javaPath=await GameInstall.Java(plan.Java,progress,ct);
         modern=await InstallerLoader(p,javaPath,progress,ct);
