@@ -185,9 +185,9 @@ namespace BloodLauncher {
       // Preserve unrelated user mods, but retire conflicting older Blood jars.
       foreach(string old in Directory.GetFiles(modsDir,"bloodclient-*.jar"))
         if(old!=dest)File.Move(old,old+".disabled-"+DateTime.UtcNow.Ticks);
-      string primaryUrl="https://api.modrinth.com/v2/project/fabric-api/version?game_versions="+
+      string versionsUrl="https://api.modrinth.com/v2/project/fabric-api/version?game_versions="+
           Uri.EscapeDataString(J.Stringify(new[]{p.Game}));
-      object[] versions=J.Arr(await Net.Json(primaryUrl,ct));
+      object[] versions=J.Arr(await Net.Json(versionsUrl,ct));
       object selected=versions.FirstOrDefault(v=>J.S(v,"version_number","")==Pins[p.Game].Api);
       if(selected==null)throw new IOException("Pinned Fabric API "+Pins[p.Game].Api+" unavailable.");
       object file=J.Arr(J.Get(selected,"files")).FirstOrDefault(f=>J.B(f,"primary",false))??J.Arr(J.Get(selected,"files")).FirstOrDefault();
