@@ -202,9 +202,9 @@ namespace BloodLauncher {
     public static void ApplyInterface(Profile p){
       if(p==null||!p.Blood||p.Loader!="fabric"||!Pins.ContainsKey(p.Game))return;
       string interfaceStyle=Disk.State.Settings.UiStyle=="normal"?"Normal Minecraft":"Blood UI";
-      string profileDir=Path.Combine(Disk.Instance(p),"config","bloodclient");
-      SetInterfaceStyle(Path.Combine(profileDir,"settings.json"),interfaceStyle,true);
-      string presets=Path.Combine(profileDir,"profiles");
+      string configDir=Path.Combine(Disk.Instance(p),"config","bloodclient");
+      SetInterfaceStyle(Path.Combine(configDir,"settings.json"),interfaceStyle,true);
+      string presets=Path.Combine(configDir,"profiles");
       if(Directory.Exists(presets))foreach(string file in Directory.GetFiles(presets,"*.json",SearchOption.AllDirectories).Take(128))
         SetInterfaceStyle(file,interfaceStyle,false);
     }
