@@ -70,7 +70,7 @@ namespace BloodLauncher {
       object client=J.Get(J.Get(meta,"downloads"),"client");
       string jar=Disk.Data("engine","versions",p.Game,p.Game+".jar");
       progress("Installing Minecraft client…");await Net.Download(J.S(client,"url",""),jar,J.S(client,"sha1",""),"SHA1",J.N(client,"size",0),ct);
-      object modern=null;
+      object loaderProfile=null;
       if(p.Loader=="fabric"||p.Loader=="quilt"){
         string lv=p.LoaderVersion;
         if(lv==""){
@@ -84,15 +84,15 @@ namespace BloodLauncher {
         if(p.Loader=="fabric"&&p.Game=="26.2"&&lv!="0.19.3")throw new IOException("Blood's 26.2 profile requires Fabric Loader 0.19.3.");
         progress("Installing "+p.Loader+" "+lv+"…");
         string profileUrl=(p.Loader=="fabric"?"https://meta.fabricmc.net/v2":"https://meta.quiltmc.org/v3")+"/versions/loader/"+Uri.EscapeDataString(p.Game)+"/"+Uri.EscapeDataString(lv)+"/profile/json";
-        modern=await Net.Json(profileUrl,ct);
+        loaderProfile=await Net.Json(profileUrl,ct);
       } else if(p.Loader=="forge"||p.Loader=="neoforge"){
         var javaPath=await GameInstall.Java(plan.Java,progress,ct);
-        modern=await InstallerLoader(p,javaPath,progress,ct);
+        loaderProfile=await InstallerLoader(p,javaPath,progress,ct);
       }
       var libjs=new List<object>();
-      if(modern!=null){
-        libjs.AddRange(J.Arr(J.Get(modern,"libraries")));
-        plan.Main=J.S(modern,"mainClass",plan.Main);
+      if(loaderProfile!=null){
+        libjs.AddRange(J.Arr(J.Get(loaderProfile,"libraries")));
+        plan.Main=J.S(loaderProfile,"mainClass",plan.Main);
       }
       libjs.AddRange(J.Arr(J.Get(meta,"libraries")));
       HashSet<string> chosen=new HashSet<string>();List<Func<Task>> jobs=new List<Func<Task>>();
@@ -120,7 +120,7 @@ namespace BloodLauncher {
       }
       progress("Verifying libraries ("+jobs.Count+")…");await Net.Batch(jobs,Disk.State.Settings.Downloads,ct);
       plan.Classpath.Add(jar);plan.Jvm=Arguments(meta,"jvm");plan.Args=Arguments(meta,"game");
-      if(modern!=null){plan.Jvm.AddRange(Arguments(modern,"jvm"));plan.Args.AddRange(Arguments(modern,"game"));}
+      if(loaderProfile!=null){plan.Jvm.AddRange(Arguments(loaderProfile,"jvm"));plan.Args.AddRange(Arguments(loaderProfile,"game"));}
       object idx=J.Get(meta,"assetIndex");string assetIndex=Disk.Data("engine","assets","indexes",plan.Assets+".json");
       progress("Reading asset index…");await Net.Download(J.S(idx,"url",""),assetIndex,J.S(idx,"sha1",""),"SHA1",J.N(idx,"size",0),ct);
       var objs=J.Obj(J.Get(J.Parse(File.ReadAllText(assetIndex)),"objects"));jobs.Clear();
