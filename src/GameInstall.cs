@@ -89,16 +89,16 @@ namespace BloodLauncher {
         var javaPath=await GameInstall.Java(plan.Java,progress,ct);
         loaderProfile=await InstallerLoader(p,javaPath,progress,ct);
       }
-      var libjs=new List<object>();
+      var libraries=new List<object>();
       if(loaderProfile!=null){
-        libjs.AddRange(J.Arr(J.Get(loaderProfile,"libraries")));
+        libraries.AddRange(J.Arr(J.Get(loaderProfile,"libraries")));
         plan.Main=J.S(loaderProfile,"mainClass",plan.Main);
       }
-      libjs.AddRange(J.Arr(J.Get(meta,"libraries")));
+      libraries.AddRange(J.Arr(J.Get(meta,"libraries")));
       HashSet<string> chosen=new HashSet<string>();List<Func<Task>> jobs=new List<Func<Task>>();
       string nativeDir=Disk.Data("engine","natives",p.Id);Directory.CreateDirectory(nativeDir);
       foreach(string part in new[]{"java","jna","lwjgl","netty"})Directory.CreateDirectory(Path.Combine(nativeDir,part));
-      foreach(object lib in libjs){
+      foreach(object lib in libraries){
         if(!Allowed(lib))continue;
         string name=J.S(lib,"name","");string[] parts=name.Split(':');string key=parts.Length>=2?parts[0]+":"+parts[1]+":"+(parts.Length>3?parts[3]:""):name;
         if(!chosen.Add(key))continue;
