@@ -51,9 +51,9 @@ namespace BloodLauncher {
 
     public static async Task<LaunchPlan> Prepare(Profile p,Action<string> progress,CancellationToken ct){
       string root=Disk.Instance(p);Directory.CreateDirectory(root);
-      string cacheKey=Path.Combine(root,".blood-launch-plan.json");
-      if(File.Exists(cacheKey)) {
-        try{var cached=J.Serializer().Deserialize<LaunchPlan>(File.ReadAllText(cacheKey));
+      string planFile=Path.Combine(root,".blood-launch-plan.json");
+      if(File.Exists(planFile)) {
+        try{var cached=J.Serializer().Deserialize<LaunchPlan>(File.ReadAllText(planFile));
           if(cached.Fingerprint==Fingerprint(p)&&cached.Classpath.All(File.Exists)&&
              (!p.Blood||p.Loader!="fabric"||!Pins.ContainsKey(p.Game)||
               (File.Exists(Path.Combine(root,"mods","bloodclient-0.12.0-alpha.7+mc"+p.Game+".jar"))&&Directory.Exists(Path.Combine(root,"mods"))&&Directory.GetFiles(Path.Combine(root,"mods"),"fabric-api-*.jar").Any()))){
@@ -70,7 +70,7 @@ namespace BloodLauncher {
       object client=J.Get(J.Get(meta,"downloads"),"client");
       string jar=Disk.Data("engine","versions",p.Game,p.Game+".jar");
       progress("Installing Minecraft client…");await Net.Download(J.S(client,"url",""),jar,J.S(client,"sha1",""),"SHA1",J.N(client,"size",0),ct);
-      object modern=null;
+      object loaderProfile=null;
       if(p.Loader=="fabric"||p.Loader=="quilt"){
         string lv=p.LoaderVersion;
         if(lv==""){
@@ -83,22 +83,22 @@ namespace BloodLauncher {
         if(!Regex.IsMatch(lv,"^[0-9A-Za-z._+-]+$"))throw new IOException("Invalid loader version.");
         if(p.Loader=="fabric"&&p.Game=="26.2"&&lv!="0.19.3")throw new IOException("Blood's 26.2 profile requires Fabric Loader 0.19.3.");
         progress("Installing "+p.Loader+" "+lv+"…");
-        string listProfile=(p.Loader=="fabric"?"https://meta.fabricmc.net/v2":"https://meta.quiltmc.org/v3")+"/versions/loader/"+Uri.EscapeDataString(p.Game)+"/"+Uri.EscapeDataString(lv)+"/profile/json";
-        modern=await Net.Json(listProfile,ct);
+        string profileUrl=(p.Loader=="fabric"?"https://meta.fabricmc.net/v2":"https://meta.quiltmc.org/v3")+"/versions/loader/"+Uri.EscapeDataString(p.Game)+"/"+Uri.EscapeDataString(lv)+"/profile/json";
+        loaderProfile=await Net.Json(profileUrl,ct);
       } else if(p.Loader=="forge"||p.Loader=="neoforge"){
         var javaPath=await GameInstall.Java(plan.Java,progress,ct);
-        modern=await InstallerLoader(p,javaPath,progress,ct);
+        loaderProfile=await InstallerLoader(p,javaPath,progress,ct);
       }
-      var libjs=new List<object>();
-      if(modern!=null){
-        libjs.AddRange(J.Arr(J.Get(modern,"libraries")));
-        plan.Main=J.S(modern,"mainClass",plan.Main);
+      var libraries=new List<object>();
+      if(loaderProfile!=null){
+        libraries.AddRange(J.Arr(J.Get(loaderProfile,"libraries")));
+        plan.Main=J.S(loaderProfile,"mainClass",plan.Main);
       }
-      libjs.AddRange(J.Arr(J.Get(meta,"libraries")));
+      libraries.AddRange(J.Arr(J.Get(meta,"libraries")));
       HashSet<string> chosen=new HashSet<string>();List<Func<Task>> jobs=new List<Func<Task>>();
       string nativeDir=Disk.Data("engine","natives",p.Id);Directory.CreateDirectory(nativeDir);
       foreach(string part in new[]{"java","jna","lwjgl","netty"})Directory.CreateDirectory(Path.Combine(nativeDir,part));
-      foreach(object lib in libjs){
+      foreach(object lib in libraries){
         if(!Allowed(lib))continue;
         string name=J.S(lib,"name","");string[] parts=name.Split(':');string key=parts.Length>=2?parts[0]+":"+parts[1]+":"+(parts.Length>3?parts[3]:""):name;
         if(!chosen.Add(key))continue;
@@ -120,7 +120,7 @@ namespace BloodLauncher {
       }
       progress("Verifying libraries ("+jobs.Count+")…");await Net.Batch(jobs,Disk.State.Settings.Downloads,ct);
       plan.Classpath.Add(jar);plan.Jvm=Arguments(meta,"jvm");plan.Args=Arguments(meta,"game");
-      if(modern!=null){plan.Jvm.AddRange(Arguments(modern,"jvm"));plan.Args.AddRange(Arguments(modern,"game"));}
+      if(loaderProfile!=null){plan.Jvm.AddRange(Arguments(loaderProfile,"jvm"));plan.Args.AddRange(Arguments(loaderProfile,"game"));}
       object idx=J.Get(meta,"assetIndex");string assetIndex=Disk.Data("engine","assets","indexes",plan.Assets+".json");
       progress("Reading asset index…");await Net.Download(J.S(idx,"url",""),assetIndex,J.S(idx,"sha1",""),"SHA1",J.N(idx,"size",0),ct);
       var objs=J.Obj(J.Get(J.Parse(File.ReadAllText(assetIndex)),"objects"));jobs.Clear();
@@ -133,8 +133,8 @@ namespace BloodLauncher {
       progress("Installing "+total+" game assets. First launch needs internet and disk space…");await Net.Batch(jobs,Disk.State.Settings.Downloads,ct);
       if(p.Blood&&p.Loader=="fabric"&&Pins.ContainsKey(p.Game))
         await Blood(p,ct);
-      string javaAfter=await GameInstall.Java(plan.Java,progress,ct);
-      Disk.Atomic(cacheKey,J.Stringify(plan));
+      await Java(plan.Java,progress,ct);
+      Disk.Atomic(planFile,J.Stringify(plan));
       progress("Installation verified. Ready to launch.");
       return plan;
     }
@@ -185,9 +185,9 @@ namespace BloodLauncher {
       // Preserve unrelated user mods, but retire conflicting older Blood jars.
       foreach(string old in Directory.GetFiles(modsDir,"bloodclient-*.jar"))
         if(old!=dest)File.Move(old,old+".disabled-"+DateTime.UtcNow.Ticks);
-      string primaryUrl="https://api.modrinth.com/v2/project/fabric-api/version?game_versions="+
+      string versionsUrl="https://api.modrinth.com/v2/project/fabric-api/version?game_versions="+
           Uri.EscapeDataString(J.Stringify(new[]{p.Game}));
-      object[] versions=J.Arr(await Net.Json(primaryUrl,ct));
+      object[] versions=J.Arr(await Net.Json(versionsUrl,ct));
       object selected=versions.FirstOrDefault(v=>J.S(v,"version_number","")==Pins[p.Game].Api);
       if(selected==null)throw new IOException("Pinned Fabric API "+Pins[p.Game].Api+" unavailable.");
       object file=J.Arr(J.Get(selected,"files")).FirstOrDefault(f=>J.B(f,"primary",false))??J.Arr(J.Get(selected,"files")).FirstOrDefault();
@@ -202,9 +202,9 @@ namespace BloodLauncher {
     public static void ApplyInterface(Profile p){
       if(p==null||!p.Blood||p.Loader!="fabric"||!Pins.ContainsKey(p.Game))return;
       string interfaceStyle=Disk.State.Settings.UiStyle=="normal"?"Normal Minecraft":"Blood UI";
-      string profileDir=Path.Combine(Disk.Instance(p),"config","bloodclient");
-      SetInterfaceStyle(Path.Combine(profileDir,"settings.json"),interfaceStyle,true);
-      string presets=Path.Combine(profileDir,"profiles");
+      string configDir=Path.Combine(Disk.Instance(p),"config","bloodclient");
+      SetInterfaceStyle(Path.Combine(configDir,"settings.json"),interfaceStyle,true);
+      string presets=Path.Combine(configDir,"profiles");
       if(Directory.Exists(presets))foreach(string file in Directory.GetFiles(presets,"*.json",SearchOption.AllDirectories).Take(128))
         SetInterfaceStyle(file,interfaceStyle,false);
     }
