@@ -57,8 +57,7 @@ namespace BloodLauncher
             string s = v.Trim().Split('+')[0];
             int dash = s.IndexOf('-');
             if (dash < 0) return string.Empty;
-            string pre = s.Substring(dash + 1);
-            return pre;
+            return s.Substring(dash + 1);
         }
 
         // alpha < beta < rc (case-insensitive); any other pre-release label ranks highest.
