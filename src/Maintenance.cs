@@ -123,7 +123,7 @@ namespace BloodLauncher
                 { "game", profile.Game },
                 { "loader", profile.Loader },
                 { "reason", safeReason },
-                { "launcher", "0.3.0-beta.3" },
+                { "launcher", AppInfo.Version },
                 { "files", manifest }
             };
             Disk.Atomic(Path.Combine(backup, "manifest.json"), J.Stringify(meta));
@@ -149,7 +149,7 @@ namespace BloodLauncher
                     { "pack", profile.Pack },
                     { "packProjectId", profile.PackProjectId },
                     { "packVersionId", profile.PackVersionId },
-                    { "exportedBy", "0.3.0-beta.3" }
+                    { "exportedBy", AppInfo.Version }
                 };
                 WriteEntry(zip, "blood-profile.json", J.Stringify(meta));
                 AddTree(zip, Path.Combine(instance, "mods"), "mods");

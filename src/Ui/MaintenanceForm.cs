@@ -86,7 +86,7 @@ namespace BloodLauncher
             if (string.IsNullOrWhiteSpace(url)) { Print(UpdateService.ChannelStatus(url)); return; }
             Print("Checking " + url + " …");
             UpdateInfo info = await UpdateService.CheckAsync(url, Token());
-            if (!UpdateService.IsNewer("0.3.0-beta.3", info))
+            if (!UpdateService.IsNewer(AppInfo.Version, info))
             {
                 Print("Launcher is up to date (0.3.0-beta.3). Channel reports " + info.Version + ".");
                 return;
