@@ -130,16 +130,16 @@ namespace BloodLauncher
             {
                 request.Headers.Accept.ParseAdd("application/json");
                 if (bearer != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
-                HttpResponseMessage r;
-                try { r = await Net.Client.SendAsync(request, ct); }
+                HttpResponseMessage response;
+                try { response = await Net.Client.SendAsync(request, ct); }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception e) { throw Net.TransportError(url, e); }
-                using (r)
+                using (response)
                 {
-                    object o = null; try { o = J.Parse(await r.Content.ReadAsStringAsync()); } catch (Exception) { }
-                    string error = J.S(o, "error");
-                    if (r.IsSuccessStatusCode || error == "authorization_pending" || error == "slow_down") return o;
-                    string why = new[] { J.S(o, "error_description"), J.S(o, "errorMessage"), J.S(o, "XErr"), error }.FirstOrDefault(x => x != string.Empty) ?? "HTTP " + (int)r.StatusCode;
+                    object reply = null; try { reply = J.Parse(await response.Content.ReadAsStringAsync()); } catch (Exception) { }
+                    string error = J.S(reply, "error");
+                    if (response.IsSuccessStatusCode || error == "authorization_pending" || error == "slow_down") return reply;
+                    string why = new[] { J.S(reply, "error_description"), J.S(reply, "errorMessage"), J.S(reply, "XErr"), error }.FirstOrDefault(x => x != string.Empty) ?? "HTTP " + (int)response.StatusCode;
                     throw new IOException("Microsoft sign-in failed at " + request.RequestUri.Host + ": " + why);
                 }
             }
