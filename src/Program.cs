@@ -17,14 +17,14 @@ namespace BloodLauncher
 
         public static ProgramOptions Options(string[] args)
         {
-            var o = new ProgramOptions();
+            var options = new ProgramOptions();
             for (int i = 0; i + 1 < args.Length; i++)
             {
-                if (args[i] == "--page") o.Page = args[++i].ToLowerInvariant();
-                else if (args[i] == "--screenshot") o.Screenshot = System.IO.Path.GetFullPath(args[++i]);
-                else if (args[i] == "--fixture") o.Fixture = args[++i];
+                if (args[i] == "--page") options.Page = args[++i].ToLowerInvariant();
+                else if (args[i] == "--screenshot") options.Screenshot = System.IO.Path.GetFullPath(args[++i]);
+                else if (args[i] == "--fixture") options.Fixture = args[++i];
             }
-            return o;
+            return options;
         }
     }
 }
