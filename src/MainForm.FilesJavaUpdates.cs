@@ -16,11 +16,11 @@ namespace BloodLauncher
 {
     public sealed partial class MainForm : Form
     {
-        async void ImportMany(string all)
+        async void ImportMany(string kind)
         {
             var folder = CurrentFileFolder();
-            var extension = all == "mods" ? ".jar" : ".zip";
-            var modsKind = all == "mods";
+            var extension = kind == "mods" ? ".jar" : ".zip";
+            var modsKind = kind == "mods";
             var profile = modsKind ? FileProfile() : null;
             using (var dialog = new OpenFileDialog{Filter="Blood mods or resource packs|*"+extension,Multiselect=true})
             {
