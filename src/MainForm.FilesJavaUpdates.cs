@@ -105,11 +105,11 @@ namespace BloodLauncher
                 if (IsDisposed)
                     return;
 
-                if (!UpdateService.IsNewer("0.3.0-beta.3", update))
+                if (!UpdateService.IsNewer(AppInfo.Version, update))
                     return;
 
                 var prompt = UpdateService.ShouldPrompt(
-                    "0.3.0-beta.3",
+                    AppInfo.Version,
                     update,
                     Disk.State.Settings.DismissedUpdate);
                 SetStatus($"Launcher update available: {update.Version}{(prompt ? string.Empty : " — Settings → Maintenance & updates")}");
