@@ -7,9 +7,6 @@ namespace BloodLauncher
 {
     public sealed partial class MainForm : Form
     {
-        /* ---------------------------------- microsoft ---------------------------------- */
-
-
         /* ---------------------------------- launching ---------------------------------- */
 
 #pragma warning disable CS1998
