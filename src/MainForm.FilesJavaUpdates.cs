@@ -16,11 +16,11 @@ namespace BloodLauncher
 {
     public sealed partial class MainForm : Form
     {
-        async void ImportMany(string all)
+        async void ImportMany(string kind)
         {
             var folder = CurrentFileFolder();
-            var extension = all == "mods" ? ".jar" : ".zip";
-            var modsKind = all == "mods";
+            var extension = kind == "mods" ? ".jar" : ".zip";
+            var modsKind = kind == "mods";
             var profile = modsKind ? FileProfile() : null;
             using (var dialog = new OpenFileDialog{Filter="Blood mods or resource packs|*"+extension,Multiselect=true})
             {
@@ -105,11 +105,11 @@ namespace BloodLauncher
                 if (IsDisposed)
                     return;
 
-                if (!UpdateService.IsNewer("0.3.0-beta.3", update))
+                if (!UpdateService.IsNewer(AppInfo.Version, update))
                     return;
 
                 var prompt = UpdateService.ShouldPrompt(
-                    "0.3.0-beta.3",
+                    AppInfo.Version,
                     update,
                     Disk.State.Settings.DismissedUpdate);
                 SetStatus($"Launcher update available: {update.Version}{(prompt ? string.Empty : " — Settings → Maintenance & updates")}");
