@@ -154,7 +154,7 @@ namespace BloodLauncher
             {
                 SetStatus("Canceled");
                 TaskbarProgress.Clear();
-                BloodToast.Show(this, title + " canceled.", "Blood launcher", B.Accent);
+                BloodToast.Show(this, title + " canceled.", "Blood launcher", ToastColors.Accent);
                 return false;
             }
             catch (Exception ex)
@@ -532,12 +532,12 @@ namespace BloodLauncher
                 RefreshAll();
                 SetStatus("Signed in");
                 BloodToast.Show(this, "Signed in as " + result.Account.Name + " — no local client files were edited.",
-                    "Blood account saved", B.Mint);
+                    "Blood account saved", ToastColors.Mint);
             }
             catch (OperationCanceledException)
             {
                 SetStatus("Canceled");
-                BloodToast.Show(this, "Sign-in canceled — no account was saved.", "Blood account", B.GoldDeep);
+                BloodToast.Show(this, "Sign-in canceled — no account was saved.", "Blood account", ToastColors.GoldDeep);
             }
             catch (Exception ex) { ShowError(ex); if (string.IsNullOrWhiteSpace(Disk.State.Settings.MicrosoftClientId)) ShowPage("settings"); }
             finally { jobCts.Dispose(); jobCts = null; SetBusy(false, null); }
