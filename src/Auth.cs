@@ -22,7 +22,7 @@ namespace BloodLauncher
     public static class Auth
     {
         const string Login = "https://login.microsoftonline.com/consumers/oauth2/v2.0/", Scope = "XboxLive.signin offline_access", Services = "https://api.minecraftservices.com/";
-        static readonly Dictionary<string, object> Profiles = new Dictionary<string, object>();
+        static readonly Dictionary<string, object> MinecraftProfiles = new Dictionary<string, object>();
 
         public static async Task<Session> For(Account account, CancellationToken ct)
         {
@@ -38,7 +38,7 @@ namespace BloodLauncher
             return new Session { Name = account.Name, Uuid = account.Uuid, Token = game[0], Xuid = game[1], Official = true };
         }
 
-        public static void Remove(Account account) { string file = Credential(account); if (File.Exists(file)) File.Delete(file); Profiles.Remove(account.Id); }
+        public static void Remove(Account account) { string file = Credential(account); if (File.Exists(file)) File.Delete(file); MinecraftProfiles.Remove(account.Id); }
 
         public static async Task<AuthResult> SignInAsync(List<Account> accounts, Action<string> progress, CancellationToken ct)
         {
@@ -66,7 +66,7 @@ namespace BloodLauncher
                 // An account already listed keeps its entry and local skin; its credential is replaced.
                 Account account = accounts.Find(x => x.Kind == "microsoft" && x.Uuid == J.S(profile, "id")) ?? new Account { Id = Guid.NewGuid().ToString("N"), Kind = "microsoft", Uuid = J.S(profile, "id") };
                 account.Name = J.S(profile, "name");
-                Store(account, J.S(token, "refresh_token")); Profiles[account.Id] = profile;
+                Store(account, J.S(token, "refresh_token")); MinecraftProfiles[account.Id] = profile;
                 return new AuthResult { Account = account };
             }
             finally { if (dialog != null && !owner.IsDisposed) owner.Invoke((Action)delegate { if (!dialog.IsDisposed) dialog.Close(); }); }
@@ -74,7 +74,7 @@ namespace BloodLauncher
 
         public static async Task SyncProfileAsync(Account account, bool apply, Action<string> log)
         {
-            object profile; if (!Profiles.TryGetValue(account.Id, out profile)) throw new IOException("Sign in again to read the Minecraft profile.");
+            object profile; if (!MinecraftProfiles.TryGetValue(account.Id, out profile)) throw new IOException("Sign in again to read the Minecraft profile.");
             object skin = J.Arr(J.Get(profile, "skins")).FirstOrDefault(x => J.S(x, "state") == "ACTIVE");
             if (skin == null) { log("Minecraft profile " + account.Name + " has no active skin."); return; }
             Uri url; string model = J.S(skin, "variant").ToUpperInvariant() == "SLIM" ? "SLIM" : "CLASSIC";
@@ -99,7 +99,7 @@ namespace BloodLauncher
             return client;
         }
 
-        static string Credential(Account account) { Disk.Id(account.Id); return Path.Combine(Disk.Root, "accounts", account.Id + ".bin"); }
+        static string Credential(Account account) { Disk.CheckId(account.Id); return Path.Combine(Disk.Root, "accounts", account.Id + ".bin"); }
 
         static void Store(Account account, string refresh)
         {

@@ -180,8 +180,8 @@ namespace BloodLauncher
         }
         public static void Validate()
         {
-            foreach (Profile p in State.Profiles) { Id(p.Id); if (!GameInstall.Releases.Contains(p.Game)) throw new IOException("Unsupported profile release."); }
-            foreach (Account a in State.Accounts) { Id(a.Id); if (a.Kind != "local" && a.Kind != "microsoft") throw new IOException("Unknown account type."); }
+            foreach (Profile p in State.Profiles) { CheckId(p.Id); if (!GameInstall.Releases.Contains(p.Game)) throw new IOException("Unsupported profile release."); }
+            foreach (Account a in State.Accounts) { CheckId(a.Id); if (a.Kind != "local" && a.Kind != "microsoft") throw new IOException("Unknown account type."); }
             if (!Path.IsPathRooted(State.Settings.DataRoot)) throw new IOException("Game data directory must be absolute.");
             State.Settings.MemoryMb = Math.Max(1024, Math.Min(16384, State.Settings.MemoryMb)); State.Settings.Downloads = Math.Max(1, Math.Min(6, State.Settings.Downloads));
             State.Settings.Width = Math.Max(854, Math.Min(7680, State.Settings.Width)); State.Settings.Height = Math.Max(480, Math.Min(4320, State.Settings.Height));
@@ -192,9 +192,9 @@ namespace BloodLauncher
             State.Settings.DismissedUpdate = dismissed.Length <= 40 && Regex.IsMatch(dismissed, @"^[A-Za-z0-9.+\-]*$") ? dismissed : String.Empty;
         }
         public static void Save() { if (State == null) return; Validate(); Atomic(Path.Combine(Root, "launcher.json"), J.Stringify(State)); }
-        public static void Id(string id) { if (id == null || !Regex.IsMatch(id, "^[a-f0-9]{32}$")) throw new IOException("Invalid local ID."); }
+        public static void CheckId(string id) { if (id == null || !Regex.IsMatch(id, "^[a-f0-9]{32}$")) throw new IOException("Invalid local ID."); }
         public static string Data(params string[] paths) { string r = State.Settings.DataRoot; foreach (string p in paths) r = Path.Combine(r, p); return r; }
-        public static string Instance(Profile p) { Id(p.Id); return Data("instances", p.Id); }
+        public static string Instance(Profile p) { CheckId(p.Id); return Data("instances", p.Id); }
         public static Account ActiveAccount { get { return State.Accounts.Find(x => x.Id == State.AccountId); } }
         public static Profile ActiveProfile { get { return State.Profiles.Find(x => x.Id == State.ProfileId); } }
 
