@@ -25,7 +25,7 @@ namespace BloodLauncher {
       {"26.3",new Pin{Loader="0.20.1",Api="0.165.0+26.3",Sha=""}}
     };
     readonly static Dictionary<int,string[]> Jres=new Dictionary<int,string[]>{{21,new[]{"https://cdn.azul.com/zulu/bin/zulu21.54.107-ca-jre21.0.13-win_x64.zip","9532e56bcf2578b4bbb82507c4e38a17c0332c5918ff6c8b25cd2f71abf42cf9"}},{25,new[]{"https://cdn.azul.com/zulu/bin/zulu25.38.107-ca-jre25.0.5-win_x64.zip","0aee5f9816045d4f33207f266102d25ac7ab83b24506798130f8649d01196aac"}}};
-    public static string Fingerprint(Profile p){return p.Game+"|"+p.Loader+"|"+p.LoaderVersion+"|"+p.Blood+"|0.12.0-alpha.7|3";}
+    public static string Fingerprint(Profile p){return p.Game+"|"+p.Loader+"|"+p.LoaderVersion+"|"+p.Blood+"|"+AppInfo.BloodVersion+"|3";}
     public static int RequiredJava(string game){return game=="1.21.11"?21:25;} // Minecraft 26.x requires Java 25.
     public static bool AutomaticJavaBlocked(int windowsMajor,bool windows,bool manual,bool is64Bit){return !manual && ((windows && windowsMajor<10) || !is64Bit);}
 
@@ -282,7 +282,7 @@ namespace BloodLauncher {
     public static List<string> BuildArgs(Profile p,LaunchPlan plan,Session s){
       var map=new Dictionary<string,string>();
       map["natives_directory"]=Disk.Data("engine","natives",p.Id);
-      map["launcher_name"]="BloodClient";map["launcher_version"]="0.3.0-beta.3";
+      map["launcher_name"]="BloodClient";map["launcher_version"]=AppInfo.Version;
       map["classpath"]=string.Join(Path.PathSeparator.ToString(),plan.Classpath);
       map["classpath_separator"]=Path.PathSeparator.ToString();
       map["library_directory"]=Disk.Data("engine","libraries");
