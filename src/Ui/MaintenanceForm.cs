@@ -11,7 +11,7 @@ using System.Windows.Forms;
 namespace BloodLauncher
 {
     /// <summary>
-    /// First-class maintenance/diagnostics surface (v0.3).
+    /// First-class maintenance/diagnostics surface.
     /// </summary>
     public sealed class MaintenanceForm : BloodDialog
     {
